@@ -979,7 +979,7 @@ namespace WorldGenPP.Campaign
         // 850 x 1050) and restores 700px width with auto height on vanilla shipyards.
         private static void ApplyWindowSize(object inspector, bool isTrade)
         {
-            var window = inspector as Window;
+            var window = inspector as Mafi.Unity.UiToolkit.Library.Window;
             if (window == null) return;
             if (isTrade)
                 window.WindowSize(new Px(850f), new Px(1150f));
@@ -992,7 +992,7 @@ namespace WorldGenPP.Campaign
                 // The reflected field is cached after the first successful lookup. A null result
                 // is looked up again on every call.
                 if (s_frameShadowField == null)
-                    s_frameShadowField = typeof(Window).GetField("m_frameShadow",
+                    s_frameShadowField = typeof(Mafi.Unity.UiToolkit.Library.Window).GetField("m_frameShadow",
                         BindingFlags.Instance | BindingFlags.NonPublic);
                 if (s_frameShadowField == null) return;
                 UiComponent frameShadow = s_frameShadowField.GetValue(window) as UiComponent;

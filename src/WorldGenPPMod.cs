@@ -1,0 +1,63 @@
+using System;
+using HarmonyLib;
+using Mafi;
+using Mafi.Core.Mods;
+using Mafi.Core.Prototypes;
+using Mafi.Unity;
+using Mafi.Unity.Ui.Hud;
+using Mafi.Unity.UiToolkit;
+using UnityEngine;
+using WorldGenPP.Campaign;
+using WorldGenPP.WorldGen;
+
+namespace WorldGenPP;
+
+/// <summary>
+/// The mod's entry class. The host constructs it when it loads the mod: one Harmony instance
+/// applies every patch. The host asks it for prototypes whenever it builds a ProtosDb, and its
+/// SetupGame postfix starts the campaign, the HUD button and the fuel scaling for each game.
+/// </summary>
+public sealed class WorldGenPPMod : IMod
+{
+    public WorldGenPPMod(ModManifest manifest)
+    {
+        var harmony = new Harmony("com.worldgen-plus-plus");
+        EscapeHandlerGuard.Apply(harmony);
+        WorldGenTabPatch.Apply(harmony);
+        WorldGenShipyardCapPatch.Apply(harmony);
+        WorldGenMapPatch.Apply(harmony);
+        WorldMapZoomPatch.Apply(harmony);
+        SwitchPerformancePatches.Apply(harmony);
+        LayoutEntityBlueprintGeneratorPatch.Apply(harmony);
+        HomeShipyardTradeInspectorPatch.Apply(harmony);
+        TradeShipSpawner.Apply(harmony, manifest.RootDirPath);
+        var setupGame = AccessTools.Method(AccessTools.TypeByName("Mafi.Unity.Main"), "SetupGame");
+        if (setupGame != null) harmony.Patch(setupGame, postfix: new HarmonyMethod(typeof(WorldGenPPMod), nameof(SetupGamePostfix)));
+        else Debug.Log("[WG++] Main.SetupGame not found: campaign and fuel scaling disabled");
+    }
+
+    public void RegisterPrototypes(ProtoRegistrator registrator)
+    {
+        new WorldGenMineData().RegisterData(registrator);
+        new HomeShipyardTradeData().RegisterData(registrator);
+    }
+
+    public static void SetupGamePostfix(DependencyResolver resolver, bool isLoadedGame)
+    {
+        try
+        {
+            CampaignManager.Reset();
+            HomeShipyardTradeInspectorPatch.ClearStatesForReset();
+            CampaignManager.Initialize(resolver);
+            CampaignHudButton.CreateAndAttach(resolver.Resolve<HudController>(), resolver.Resolve<UiRoot>(),
+                resolver.Resolve<IRootEscapeManager>());
+            ProtosDb protosDb = resolver.Resolve<ProtosDb>();
+            if (isLoadedGame) LoadedMapFuelSync.Reapply(resolver, protosDb);
+            else ShipFuelScalingPatch.Apply(protosDb);
+        }
+        catch (Exception ex)
+        {
+            Debug.Log("[WG++] SetupGamePostfix EXCEPTION: " + ex);
+        }
+    }
+}
