@@ -13,7 +13,9 @@ using WorldGenPP;
 using WorldGenPP.Campaign;
 
 // The host keeps its data under the application-data folder; here that is a temporary one.
-Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "worldgenpp-gamehost"));
+string appData = Path.Combine(Path.GetTempPath(), "worldgenpp-gamehost");
+Directory.CreateDirectory(appData);
+Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
 string gameName = args.Length > 0 ? args[0] : "Home 1";
 string modFolder = Path.GetDirectoryName(typeof(WorldGenPPMod).Assembly.Location);
 

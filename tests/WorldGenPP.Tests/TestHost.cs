@@ -62,4 +62,24 @@ internal static class TestHost
         Player.Click(window.LaunchButton);
         return Main.Resolver;
     }
+
+    /// <summary>
+    /// Sets up a campaign through the host as a player would (the campaign panel's settings, then
+    /// Launch): Home 1 starts it and saves, Home 2 joins it and saves. Home 2's game stays loaded.
+    /// </summary>
+    public static WorldGenPP.Campaign.CampaignManifest NewCampaign(out string home1, out string home2)
+    {
+        string tag = System.Guid.NewGuid().ToString("N").Substring(0, 6);
+        home1 = "H1-" + tag;
+        home2 = "H2-" + tag;
+        ResetSettings();
+        WorldGenSettings.CampaignMode = 1;
+        WorldGenSettings.CampaignDisplayName = "Camp " + tag;
+        NewGame(home1).Resolve<Mafi.Core.SaveGame.SaveManager>().RequestGameSave(home1);
+        string id = WorldGenPP.Campaign.CampaignManager.Current.ActiveCampaign.CampaignId;
+        WorldGenSettings.CampaignMode = 2;
+        WorldGenSettings.CampaignIdToJoin = id;
+        NewGame(home2).Resolve<Mafi.Core.SaveGame.SaveManager>().RequestGameSave(home2);
+        return WorldGenPP.Campaign.CampaignManifest.Load(id);
+    }
 }

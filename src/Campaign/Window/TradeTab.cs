@@ -67,7 +67,7 @@ public static class TradeTab
 
         body.Add(new Title(LocOf("Trade")));
         // Single-line explainer.
-        body.Add(new Label(LocOf("How it works: open your Home Shipyard Trade and use its 'Add cargo' buttons (or route trucks to it) to load products. Every 15 real-time minutes, whatever's loaded ships to the other home and arrives in that home's trade shipyard the next time you switch."))
+        body.Add(new Label(LocOf("How it works: open your Home Shipyard Trade and use its 'Add cargo' buttons (or route trucks to it) to load products. Every 2 real-time minutes, whatever's loaded ships to the other home and arrives in that home's trade shipyard the next time you switch."))
             .Color(COLOR_MUTED));
 
         // ---- Countdown until the next on-cycle ship ----
