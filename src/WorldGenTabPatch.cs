@@ -411,10 +411,11 @@ namespace WorldGenPP
                         var newV = Mathf.RoundToInt(val);
                         if (newV == WorldGenSettings.WorldSize) return;
                         WorldGenSettings.WorldSize = newV;
-                        RefreshPreview();
                         // World size sets the node range, so the Max Nodes slider is rebuilt, and
-                        // MaxNodes is clamped to the new range there.
+                        // MaxNodes is clamped to the new range there; the entities then follow its budget.
                         RebuildMaxNodesSlider();
+                        BuildRestAndEntities();
+                        RefreshPreview();
                     },
                     "How big the world map is. Larger = more room for nodes. Vanilla: 4096"));
 

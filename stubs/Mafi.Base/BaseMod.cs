@@ -5,7 +5,10 @@ using System.Linq;
 using System.Numerics;
 using System.Reflection;
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core.Buildings.Cargo;
 using Mafi.Core.Buildings.Shipyard;
+using Mafi.Core.Factory.Transports;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Economy;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Fleet;
@@ -72,6 +75,14 @@ namespace Mafi.Base
                 fleetProto: db.GetOrThrow<FleetEntityHullProto>(Ids.Fleet.Hulls.BattleShip),
                 graphics: new LayoutEntityProto.Gfx("Assets/Base/Buildings/Shipyard2.prefab", Vector3.Zero, Option<string>.None, ColorRgba.Empty,
                     false, ImmutableArray<string>.Empty, ImmutableArray<ToolbarEntryData>.Empty), inheritPrefabRotation: false));
+            var depot = Ids.Buildings.CargoDepot;
+            db.Add(new CargoDepotProto(depot, str(depot, "Cargo depot"), new EntityLayout("######", "######"), cost(100),
+                new LayoutEntityProto.Gfx("Assets/Base/Buildings/CargoDepot.prefab", Vector3.Zero, Option<string>.None, ColorRgba.Empty,
+                    false, ImmutableArray<string>.Empty, ImmutableArray<ToolbarEntryData>.Empty), moduleSlots: 4));
+            var shape = db.Add(new IoPortShapeProto(Ids.Transports.FlatPortShape, str(Ids.Transports.FlatPortShape, "Flat port")));
+            var (t1, t2) = (Ids.Transports.FlatConveyor, Ids.Transports.FlatConveyorT2);
+            var top = db.Add(new TransportProto(t2, str(t2, "Flat conveyor II"), cost(2), shape, Option<TransportProto>.None));
+            db.Add(new TransportProto(t1, str(t1, "Flat conveyor"), cost(1), shape, top));
         }
     }
 }

@@ -38,7 +38,8 @@ namespace Mafi.Base.Ids
         public class Bridges { public static readonly Proto.ID BridgeT1 = new Proto.ID("FleetBridgeT1"); }
     }
     public class Islands { public static readonly Proto.ID HomeIsland = new Proto.ID("Island_Home"); }
-    public class Buildings { public static readonly StaticEntityProto.ID Shipyard2 = new StaticEntityProto.ID("Shipyard2"); }
+    public class Buildings { public static readonly StaticEntityProto.ID Shipyard2 = new StaticEntityProto.ID("Shipyard2"), CargoDepot = new StaticEntityProto.ID("CargoDepot"); }
+    public class Transports { public static readonly StaticEntityProto.ID FlatConveyor = new("FlatConveyor"), FlatConveyorT2 = new("FlatConveyorT2"); public static readonly Proto.ID FlatPortShape = new("PortShape_Flat"); }
     public class ToolbarCategories { public static readonly Proto.ID Buildings = new Proto.ID("ToolbarCategory_Buildings"); }
     public class UpointsStatsCategories { public static readonly Proto.ID WorldMapMines = new Proto.ID("UpointsStatsCat_WorldMapMines"); }
 }

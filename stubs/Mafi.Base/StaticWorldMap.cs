@@ -138,9 +138,11 @@ namespace Mafi.Base.Prototypes.World
 
             public WorldMapLocation generateEntityNextTo(Proto.ID entity, WorldMapLocation location) => place(entity, pick(m_map.NeighborsOf(location).Where(isFree).ToList()));
 
+            // Every mine and treasure in the band gets a guarding fleet; other free locations get one with the given probability.
             public void generateEnemies(int start, int end, float probability, Func<BattleFleet> fleet)
             {
-                foreach (var l in freeIn(start, end)) if (m_random.NextFloat() < probability) l.Enemy = fleet();
+                foreach (var l in m_map.Locations.Where(l => l != m_map.HomeLocation && !l.Enemy.HasValue && m_kms.TryGetValue(l, out int k) && k >= start && k < end).ToList())
+                    if (l.EntityProto.ValueOrNull is WorldMapMineProto || (l.Loot.ValueOrNull?.IsTreasure ?? false) || (isFree(l) && m_random.NextFloat() < probability)) l.Enemy = fleet();
             }
 
             public void generateLootForEmptyLocations(int start, int end, AssetValue[] loot)

@@ -116,7 +116,7 @@ namespace Mafi.Unity
         }
     }
 
-    // Builds blueprints of layout entities; needs a transport for each port shape.
+    // Builds blueprints of layout entities; needs a transport (the top tier) for each port shape.
     public class LayoutEntityBlueprintGenerator
     {
         ProtosDb m_protosDb;
@@ -133,7 +133,7 @@ namespace Mafi.Unity
             m_transportModelFactory = new TransportModelFactory(assetsDb);
             m_shapeToTransport = new Dictionary<IoPortShapeProto, TransportProto>();
             foreach (var t in protosDb.All<TransportProto>())
-                if (t.PortsShape != null) m_shapeToTransport.Add(t.PortsShape, t);
+                if (t.PortsShape != null && t.Upgrade.NextTier.IsNone) m_shapeToTransport.TryAdd(t.PortsShape, t);
         }
 
         public bool TryGetTransportFor(IoPortShapeProto shape, out TransportProto transport) => m_shapeToTransport.TryGetValue(shape, out transport);
@@ -278,6 +278,17 @@ namespace Mafi.Unity
         public static Window OpenInspector(IEntity entity) => main.OpenInspector(entity);
         public static IEntity Build(StaticEntityProto proto) => main.Resolver.Resolve<EntitiesManager>().TryBuild(proto, out var e) ? e : null;
         public static void StoreProduct(Shipyard shipyard, ProductQuantity products) => shipyard.StoreProduct(products);
+        // Research: the node starts (or joins the queue); finish completes it at once, as the host's instant-research cheat does.
+        public static Mafi.Core.Research.ResearchNode Research(Proto.ID id, bool finish = true)
+        {
+            var rm = main.Resolver.Resolve<Mafi.Core.Research.ResearchManager>();
+            var node = rm.TryGetNode(id).Value;
+            rm.Enqueue(node);
+            if (finish) rm.FinishResearch(node);
+            return node;
+        }
+        public static void StoreInStorage(ProductQuantity products) => main.Resolver.Resolve<ProductsManager>().AddStock(products.Product, products.Quantity);
+        public static void CheatAddUnity(int amount) => main.Resolver.Resolve<Mafi.Core.Population.UpointsManager>().Cheat_addUnityOnce(Upoints.FromInt(amount));
         public static void PointerDown(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Down(target, position);
         public static void PointerMove(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Move(target, position);
         public static void PointerUp(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Up(target, position);

@@ -185,6 +185,7 @@ namespace Mafi.Unity.Ui.Inspectors
 
         public ShipyardInspector() : base(new LocStrFormatted("Shipyard"))
         {
+            WindowSize(new Px(700f), Px.Auto);
             AddPanelWithHeader(m_cargo).Title(Tr.CargoTitle.AsFormatted).TitleTooltip(Tr.ShipyardCargo__Tooltip.AsFormatted);
             AddPanelRow(new Label(new LocStrFormatted("Fuel for ship")));
             AddPanel(new ButtonText(Button.General, new LocStrFormatted("Ship designer")));

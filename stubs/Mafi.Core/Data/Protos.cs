@@ -9,6 +9,8 @@ using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Localization;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Mafi.Unity")]
+
 namespace Mafi.Core.Prototypes
 {
     public abstract class Proto

@@ -66,6 +66,8 @@ namespace Mafi.Core.Buildings.Shipyard
             return buffer;
         }
 
+        internal IProductBuffer CargoBufferFor(ProductProto product) => getOrCreateCargoBufferFor(product);
+
         // Returns what did not fit.
         public Quantity StoreProduct(ProductQuantity product) => getOrCreateCargoBufferFor(product.Product).StoreAsMuchAs(product.Quantity);
 

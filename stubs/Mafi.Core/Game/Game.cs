@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using CultureInfo = System.Globalization.CultureInfo;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Mafi.Collections.ImmutableCollections;
@@ -24,6 +25,7 @@ using Mafi.Core.Simulation;
 using Mafi.Core.Vehicles;
 using Mafi.Core.World;
 using Mafi.Core.World.Entities;
+using Mafi.Serialization;
 
 namespace Mafi.Core.Game
 {
@@ -95,6 +97,25 @@ namespace Mafi.Core.Game
         static string esc(object o) => Uri.EscapeDataString(Convert.ToString(o, CultureInfo.InvariantCulture) ?? "");
         static string pid(Proto p) => p?.Id.Value ?? "";
         static int eid(object e) => (e as IEntity)?.Id.Value ?? 0;
+        static string blob(object o)
+        {
+            var m = o.GetType().GetMethod("Serialize", BindingFlags.Public | BindingFlags.Static, new[] { o.GetType(), typeof(BlobWriter) });
+            if (m == null) return null;
+            var ms = new MemoryStream();
+            var w = new BlobWriter(ms);
+            m.Invoke(null, new[] { o, w });
+            w.Flush();
+            return Convert.ToBase64String(ms.ToArray());
+        }
+        static object unblob(string type, string data)
+        {
+            var m = Type.GetType(type)?.GetMethod("Deserialize", BindingFlags.Public | BindingFlags.Static, new[] { typeof(BlobReader) });
+            if (m == null) { Log.Warning("Save: cannot read a '" + type + "', skipped."); return null; }
+            var r = new BlobReader(new MemoryStream(Convert.FromBase64String(data)));
+            var o = m.Invoke(null, new object[] { r });
+            r.FinishLoading();
+            return o;
+        }
 
         public static string Write(DependencyResolver r)
         {
@@ -139,10 +160,14 @@ namespace Mafi.Core.Game
             foreach (var e in all)
             {
                 if (e is Shipyard sy) foreach (var b in sy.Cargo) if (b.Quantity.IsPositive) L("cargo", sy.Id.Value, b.Product.Id.Value, b.Quantity.Value);
-                if (e is CargoDepot d) L("depot", d.Id.Value, d.IsLogisticsInputDisabled);
+                if (e is CargoDepot d) L(new object[] { "depot", d.Id.Value, d.IsLogisticsInputDisabled }.Concat(d.Modules.Select(m => (object)eid(m.ValueOrNull))).ToArray());
                 if (e is BattleShip s) L("ship", s.Id.Value, s.State, eid(s.AssignedDock.ValueOrNull), eid(s.DockedAt.ValueOrNull), eid(s.NavigationTarget.ValueOrNull), s.TicksToArrival);
                 if (e is CargoShipV2 cs) L("cship", cs.Id.Value, eid(cs.AssignedDepot.ValueOrNull));
             }
+            // Truck registrations of shipyard cargo; the priority provider is written by its own static Serialize.
+            foreach (var v in r.Resolve<VehicleBuffersRegistry>().InputBuffers)
+                if (v.Entity is Shipyard vs && blob(v.PriorityProvider) is { } b)
+                    L("vbuf", vs.Id.Value, v.Buffer.Product.Id.Value, v.PriorityProvider.GetType().AssemblyQualifiedName, b, v.LockBuffer, v.ExtractFromBuffer, v.MovableFarAway, v.IsInventory);
             return sb.ToString();
         }
 
@@ -215,7 +240,15 @@ namespace Mafi.Core.Game
             }
             Entity E(string id) => em.TryGetEntity(new EntityId(I(id))).ValueOrNull as Entity;
             foreach (var f in rows["cargo"]) if (E(f[1]) is Shipyard sy && P<ProductProto>(f[2]) is { } p) sy.StoreProduct(p.WithQuantity(I(f[3])));
-            foreach (var f in rows["depot"]) if (E(f[1]) is CargoDepot d) d.IsLogisticsInputDisabled = bool.Parse(f[2]);
+            foreach (var f in rows["depot"])
+                if (E(f[1]) is CargoDepot d)
+                {
+                    d.IsLogisticsInputDisabled = bool.Parse(f[2]);
+                    for (int k = 3; k < f.Length && k - 3 < d.Modules.Length; k++) d.Modules[k - 3] = Option.Create(E(f[k]) as IStaticEntity);
+                }
+            foreach (var f in rows["vbuf"])
+                if (E(f[1]) is Shipyard vs && P<ProductProto>(f[2]) is { } p && unblob(f[3], f[4]) is IInputBufferPriorityProvider pp)
+                    resolver.Resolve<VehicleBuffersRegistry>().TryRegisterInputBuffer(vs, vs.CargoBufferFor(p), pp, bool.Parse(f[5]), bool.Parse(f[6]), bool.Parse(f[7]), bool.Parse(f[8]));
             foreach (var f in rows["ship"])
                 if (E(f[1]) is BattleShip s)
                     s.Restore(Enum.Parse<ShipState>(f[2]), Option.Create(E(f[3]) as Shipyard), Option.Create(E(f[4]) as IDockEntity),
