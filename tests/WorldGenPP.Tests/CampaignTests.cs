@@ -28,6 +28,11 @@ public class CampaignTests
     private static T Find<T>(UiComponent root, Func<T, bool> match = null) where T : UiComponent => All(root).OfType<T>().FirstOrDefault(match ?? (_ => true));
     private static ButtonText Button(UiComponent root, string text) => Find<ButtonText>(root, b => b.Text == text);
     private static bool HasLabel(UiComponent c, string start) => All(c).OfType<Label>().Any(l => l.GetText().Value.StartsWith(start));
+    private static void PickCampaign(UiComponent panel, string label)
+    {
+        var picker = Find<Dropdown<int>>(panel);
+        Assert.True(picker.Options.Any(i => Player.Pick(picker, i) && HasLabel(picker.SelectedView, label)));
+    }
     private static UiComponent Panel(out Mafi.Unity.MainMenu.NewGame.NewGameWindow window)
     {
         window = TestHost.OpenNewGame(out UiComponent tab);
@@ -67,8 +72,9 @@ public class CampaignTests
         try
         {
             UiComponent panel = Panel(out var window);
+            WorldGenSettings.CampaignIdToJoin = "gone";
             Player.Click(Button(panel, "Join existing (Home 2)"));
-            Assert.Equal(2, WorldGenSettings.CampaignMode);
+            Assert.Equal((2, ""), (WorldGenSettings.CampaignMode, WorldGenSettings.CampaignIdToJoin));
             Assert.True(HasLabel(panel, "No campaigns are waiting for a Home 2."));
             Assert.Null(Find<Dropdown<int>>(panel));
 
@@ -81,9 +87,8 @@ public class CampaignTests
             new CampaignManifest { CampaignId = "open-a", DisplayName = "A", Home1Name = "A1" }.Save();
             new CampaignManifest { CampaignId = "open-b", DisplayName = "B", Home1Name = "B1" }.Save();
             Player.Click(Button(panel, "Join existing (Home 2)"));
-            var picker = Find<Dropdown<int>>(panel);
-            Assert.Equal(2, picker.Options.Count);
-            picker.Options.First(i => Player.Pick(picker, i) && HasLabel(picker.SelectedView, "B  (Home 1: B1)"));
+            Assert.Equal(2, Find<Dropdown<int>>(panel).Options.Count);
+            PickCampaign(panel, "B  (Home 1: B1)");
             Assert.Equal("open-b", WorldGenSettings.CampaignIdToJoin);
 
             Player.Click(Button(panel, "Standalone"));
@@ -124,22 +129,28 @@ public class CampaignTests
 
         UiComponent panel = Panel(out var window);
         Player.Click(Button(panel, "Join existing (Home 2)"));
-        var picker = Find<Dropdown<int>>(panel);
-        picker.Options.First(i => Player.Pick(picker, i) && HasLabel(picker.SelectedView, "Join " + tag));
+        PickCampaign(panel, "Join " + tag);
         Player.Type(window.GameNameField, h2);
         Player.Click(window.LaunchButton);
         Assert.Equal(h2, CampaignManifest.Load(id).Home2Name);
         Assert.Equal(h1, CampaignManager.Current.OtherHomeName);
 
-        Join("J3-" + tag, id);
-        Assert.False(CampaignManager.Current.IsInCampaign);
-        Assert.Equal(h2, CampaignManifest.Load(id).Home2Name);
-
-        StartHome1("J4-" + tag, "Same " + tag);
+        StartHome1("J3-" + tag, "Same " + tag);
         string id2 = CampaignManager.Current.ActiveCampaign.CampaignId;
-        Join("J4-" + tag, id2);
+        Join("J3-" + tag, id2);
         Assert.False(CampaignManager.Current.IsInCampaign);
-        Assert.False(CampaignManifest.Load(id2).HasHome2);
+
+        // Chosen while open, but another home joined before this one was launched.
+        panel = Panel(out window);
+        Player.Click(Button(panel, "Join existing (Home 2)"));
+        PickCampaign(panel, "Same " + tag);
+        CampaignManifest m = CampaignManifest.Load(id2);
+        m.Home2Name = "Elsewhere";
+        m.Save();
+        Player.Type(window.GameNameField, "J4-" + tag);
+        Player.Click(window.LaunchButton);
+        Assert.False(CampaignManager.Current.IsInCampaign);
+        Assert.Equal("Elsewhere", CampaignManifest.Load(id2).Home2Name);
         Assert.Equal(0, WorldGenSettings.CampaignMode);
     }
 
