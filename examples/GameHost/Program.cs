@@ -38,6 +38,7 @@ foreach (var loc in map.Locations.Where(l => l.EntityProto.HasValue || l.Enemy.H
     Console.WriteLine($"  {loc.Name} {loc.Position}: {(loc.EntityProto.HasValue ? loc.EntityProto.Value.Id.Value : "")}"
         + (loc.Enemy.HasValue ? " pirates" : "") + (loc.Loot.HasValue ? (loc.Loot.Value.IsTreasure ? " treasure" : " loot")
         + string.Concat(loc.Loot.Value.ProtosToUnlock.Select(t => " unlocks " + t.Id.Value)) : ""));
+Console.WriteLine("Connections: " + string.Join(", ", map.Connections.Select(c => c.Location1.Name + " - " + c.Location2.Name)));
 foreach (var engine in resolver.Resolve<ProtosDb>().All<FleetEnginePartProto>())
     Console.WriteLine($"Engine {engine.Id.Value}: DistancePerFuel {engine.DistancePerFuel}");
 var campaign = CampaignManager.Current;
