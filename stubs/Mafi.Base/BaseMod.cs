@@ -61,7 +61,6 @@ namespace Mafi.Base
             foreach (var (name, id) in ids<Proto.ID>(typeof(Ids.Fleet.Weapons))) db.Add(new FleetWeaponProto(id, str(id, name)));
             foreach (var (name, id) in ids<Proto.ID>(typeof(Ids.Fleet.Armor))) db.Add(new FleetEntityPartProto(id, str(id, name)));
             db.Add(new FleetEnginePartProto(Ids.Fleet.Engines.EngineT1, str(Ids.Fleet.Engines.EngineT1, "Engine T1"), 26.ToFix32()));
-            db.Add(new FleetBridgePartProto(Ids.Fleet.Bridges.BridgeT1, str(Ids.Fleet.Bridges.BridgeT1, "Bridge T1")));
 
             db.Add(new WorldMapLocationGfxProto(Ids.Islands.HomeIsland, str(Ids.Islands.HomeIsland, "Home island"), "Assets/Base/WorldMap/HomeIsland.png"));
             var stats = Ids.UpointsStatsCategories.WorldMapMines;

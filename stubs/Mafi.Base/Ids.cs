@@ -35,7 +35,6 @@ namespace Mafi.Base.Ids
         public class Weapons { public static readonly Proto.ID Gun0 = new Proto.ID("FleetGun0"), Gun1 = new Proto.ID("FleetGun1"), Gun2 = new Proto.ID("FleetGun2"), Gun3 = new Proto.ID("FleetGun3"); }
         public class Armor { public static readonly Proto.ID ArmorT1 = new Proto.ID("FleetArmorT1"), ArmorT2 = new Proto.ID("FleetArmorT2"); }
         public class Engines { public static readonly Proto.ID EngineT1 = new Proto.ID("FleetEngineT1"); }
-        public class Bridges { public static readonly Proto.ID BridgeT1 = new Proto.ID("FleetBridgeT1"); }
     }
     public class Islands { public static readonly Proto.ID HomeIsland = new Proto.ID("Island_Home"); }
     public class Buildings { public static readonly StaticEntityProto.ID Shipyard2 = new StaticEntityProto.ID("Shipyard2"), CargoDepot = new StaticEntityProto.ID("CargoDepot"); }

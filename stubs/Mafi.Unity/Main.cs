@@ -85,7 +85,6 @@ namespace Mafi.Unity
         readonly List<ModManifest> m_mods;
         readonly Dictionary<string, string> m_files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public static AssetsDb Current { get; private set; }
-        public int LoadCount { get; private set; }
         public AssetsDb(IEnumerable<ModManifest> mods) { m_mods = mods.Where(m => m != null).ToList(); Current = this; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -103,15 +102,14 @@ namespace Mafi.Unity
                     m_files.TryAdd(rel, file);
                 }
             }
-            LoadCount++;
         }
 
         public bool TryGetAssetPath(string path, out string file)
         {
             if (path != null && m_files.TryGetValue(path.Replace('\\', '/'), out file)) return true;
-            if (path != null && path.StartsWith("Assets/", StringComparison.Ordinal)) { file = path; return true; }
             file = null;
-            Log.Warning("Asset not found: " + path);
+            // The host's own assets are not files here: not found, but no warning.
+            if (path == null || !path.StartsWith("Assets/", StringComparison.Ordinal)) Log.Warning("Asset not found: " + path);
             return false;
         }
     }
@@ -135,8 +133,6 @@ namespace Mafi.Unity
             foreach (var t in protosDb.All<TransportProto>())
                 if (t.PortsShape != null && t.Upgrade.NextTier.IsNone) m_shapeToTransport.TryAdd(t.PortsShape, t);
         }
-
-        public bool TryGetTransportFor(IoPortShapeProto shape, out TransportProto transport) => m_shapeToTransport.TryGetValue(shape, out transport);
     }
 
     // The host: loads the mods, opens the new game window, builds / loads games, sets them up and runs frames.
@@ -150,7 +146,6 @@ namespace Mafi.Unity
         public RootEscapeManager EscapeManager { get; } = new RootEscapeManager();
         public UiRoot UiRoot { get; private set; }
         public DependencyResolver Resolver { get; private set; }
-        public bool IsLoadedGame { get; private set; }
         public HudController Hud { get; private set; }
         public WorldMapView WorldMapView { get; private set; }
         public LayoutEntityBlueprintGenerator BlueprintGenerator { get; private set; }
@@ -229,7 +224,6 @@ namespace Mafi.Unity
         void SetupGame(DependencyResolver resolver, bool isLoadedGame)
         {
             Resolver = resolver;
-            IsLoadedGame = isLoadedGame;
             Views = new EntityViewsManager(resolver.Resolve<EntitiesManager>());
             Hud.Show(UiRoot);
         }
@@ -292,6 +286,7 @@ namespace Mafi.Unity
         public static void PointerDown(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Down(target, position);
         public static void PointerMove(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Move(target, position);
         public static void PointerUp(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Up(target, position);
+        public static void PointerCaptureOut(UnityEngine.UIElements.VisualElement target) => UnityEngine.UIElements.PointerInput.CaptureOut(target);
     }
 }
 

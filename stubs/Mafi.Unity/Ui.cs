@@ -44,21 +44,19 @@ namespace Mafi.Unity.Ui.Library
         readonly Func<Option<ProductProto>> m_selected;
         readonly Action m_onClear;
         readonly Label m_selectedLabel = new Label();
-        public bool ShowFilter { get; }
         public bool AllowClear { get; }
 
         public SingleProductPickerUi(Func<IEnumerable<ProductProto>> products, Action<ProductProto> onSelected, Func<Option<ProductProto>> selected,
             Action onClear, LocStrFormatted tooltip, bool showFilter, bool allowClear)
         {
             m_products = products; m_onSelected = onSelected; m_selected = selected; m_onClear = onClear;
-            ShowFilter = showFilter; AllowClear = allowClear;
+            AllowClear = allowClear;
             this.Tooltip(tooltip);
             Add(m_selectedLabel);
             refresh();
         }
 
         public IReadOnlyList<ProductProto> AvailableProducts => (m_products?.Invoke() ?? Enumerable.Empty<ProductProto>()).ToList();
-        public string SelectedText => m_selectedLabel.GetText().Value;
 
         // A player picks a product from the offered list, or clears the pick with null when clearing is allowed.
         internal bool Pick(ProductProto product)
@@ -85,25 +83,21 @@ namespace Mafi.Unity.Ui.Library
         }
     }
 
-    // Zoom and pan state of a view; zoom stays within [minZoom, maxZoom].
+    // Zoom state of a view; zoom stays within [minZoom, maxZoom].
     public class PanAndZoom
     {
-        public VisualElement Viewport { get; }
         public VisualElement Content { get; }
         public float MinZoom { get; }
         public float MaxZoom { get; }
         public float Zoom { get; private set; }
-        public Vector2 Pan { get; private set; }
 
         public PanAndZoom(VisualElement viewport, VisualElement content, float minZoom, float maxZoom, float defaultZoom)
         {
-            Viewport = viewport; Content = content; MinZoom = minZoom; MaxZoom = maxZoom;
+            Content = content; MinZoom = minZoom; MaxZoom = maxZoom;
             SetZoom(defaultZoom);
         }
 
         public void SetZoom(float zoom) => Zoom = Mathf.Clamp(zoom, MinZoom, MaxZoom);
-        public void ZoomBy(float factor) => SetZoom(Zoom * factor);
-        public void PanBy(Vector2 delta) => Pan = new Vector2(Pan.x + delta.x, Pan.y + delta.y);
     }
 
     public class WorldMapView : UiComponent

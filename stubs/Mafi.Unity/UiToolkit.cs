@@ -386,11 +386,11 @@ namespace Mafi.Unity.UiToolkit
 {
     using Mafi.Unity.UiToolkit.Library;
 
-    // The root of the host's UI: the HUD and the open windows live under its element.
+    // The root of the host's UI: the HUD and the open windows live under its element, the root of the UI panel.
     public class UiRoot
     {
         readonly List<Window> m_openWindows = new List<Window>();
-        public VisualElement RootElement { get; } = new VisualElement { name = "ui-root" };
+        public VisualElement RootElement { get; } = new RuntimePanel(new VisualElement { name = "ui-root" }).visualTree;
         public IRootEscapeManager EscapeManager { get; }
         public IReadOnlyList<Window> OpenWindows => m_openWindows;
         public UiRoot(IRootEscapeManager escapeManager) => EscapeManager = escapeManager;

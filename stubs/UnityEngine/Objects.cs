@@ -38,7 +38,6 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; All.Add(this); }
         public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && !destroyed;
         public void SetActive(bool value)
         {
             activeSelf = value;
@@ -80,8 +79,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutine.Running) if (c.owner == this && c.root == routine) c.done = true; }
         public void StopAllCoroutines() { foreach (var c in Coroutine.Running) if (c.owner == this) c.done = true; }
     }
 
@@ -97,13 +94,12 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> Running = new List<Coroutine>();
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator root;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool done;
         internal readonly int startFrame = Time.frameCount;
         double m_until;
         Coroutine m_waitFor;
-        internal Coroutine(MonoBehaviour owner, IEnumerator root) { this.owner = owner; this.root = root; m_stack.Push(root); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator root) { this.owner = owner; m_stack.Push(root); }
 
         internal void Step()
         {

@@ -212,7 +212,7 @@ public class CampaignTests
         Assert.True(Researched(Tech.OilDrilling));
     }
 
-    // Waits for the background read of the save into the buffer (a new array each time it is read).
+    // Waits (at most 10 s) for the mod's background read of the save into the buffer (a new array each time).
     private static byte[] Warmed(string path, byte[] previous)
     {
         for (int i = 0; i < 1000; i++)
@@ -235,7 +235,8 @@ public class CampaignTests
         string h1Save = fs.GetSaveFilePath(h1, h1, false);
         byte[] warmed = Warmed(h1Save, null);
         // Once the switch's save has read Home 1's save into the buffer again, the file on disk is spoilt (same
-        // time stamp): only a load that skips the checksum check and reads the buffer gets Home 1 back.
+        // time stamp): only a load that skips the checksum check and reads the buffer gets Home 1 back. This
+        // handler runs after the mod's warming one and before the switch's, which subscribes when it is requested.
         R.Resolve<SaveManager>().OnSaveDone += _ =>
         {
             Warmed(h1Save, warmed);

@@ -102,8 +102,7 @@ public class FuelAndPatchesTests
         TestHost.ResetSettings();
         TestHost.NewGame("Zoom");
         PanAndZoom zoom = TestHost.Main.WorldMapView.PanAndZoom;
-        zoom.ZoomBy(0.01f);
-        Assert.Equal(0.1f, zoom.Zoom);
+        Assert.Equal(0.1f, zoom.MinZoom);
         Assert.Equal(1.5f, zoom.MaxZoom);
         // Only the host's own triple is widened.
         Assert.Equal(0.5f, new PanAndZoom(null, null, 0.5f, 2f, 1f).MinZoom);

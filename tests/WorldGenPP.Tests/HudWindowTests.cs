@@ -125,6 +125,26 @@ public class HudWindowTests
     }
 
     [Fact]
+    public void Statistics_CaptureOutMidDragStoresTheOrderSoFarAndEndsTheDrag()
+    {
+        var manifest = TestHost.NewCampaign(out _, out _);
+        TwoHomesWindow w = Open();
+        List<VisualElement> rows = Rows(w);
+        string[] before = Names(w);
+        VisualElement grip = rows[0].Children().Last();
+        Player.PointerDown(grip, new Vector2(0, rows[0].worldBound.y + 1));
+        Player.PointerMove(grip, new Vector2(0, rows[1].worldBound.y + 1));
+        Assert.Equal(0.55f, rows[0].style.opacity.value);
+
+        Player.PointerCaptureOut(grip);
+        string[] after = new[] { before[1], before[0] }.Concat(before.Skip(2)).ToArray();
+        Assert.Equal(1f, rows[0].style.opacity.value);
+        Assert.Equal(string.Join(",", after.Select(Id)), CampaignManifest.Load(manifest.CampaignId).Shared[CampaignSync.KEY_ROW_ORDER]);
+        Player.PointerMove(grip, new Vector2(0, rows[3].worldBound.y + 1));
+        Assert.Equal(after, Names(w));
+    }
+
+    [Fact]
     public void Trade_ShowsCountdownCargoAndArrivals()
     {
         TestHost.NewCampaign(out string home1, out string home2);

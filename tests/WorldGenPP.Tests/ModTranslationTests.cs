@@ -24,7 +24,7 @@ public class ModTranslationTests
         finally
         {
             LocalizationManager.CurrentLangCode = "en";
-            File.Delete(Path.Combine(dir, "xx.txt"));
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -27,6 +27,7 @@ internal static class TestHost
                 new ModSpec(null, new ModManifest("cheat-plus-plus", ModFolder)));
             // A test may have made a host of its own; the shared one becomes current again.
             typeof(Main).GetProperty(nameof(Main.Current)).SetValue(null, s_main);
+            typeof(AssetsDb).GetProperty(nameof(AssetsDb.Current)).SetValue(null, s_main.AssetsDb);
             return s_main;
         }
     }

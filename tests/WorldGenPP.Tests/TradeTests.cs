@@ -114,17 +114,6 @@ public class TradeTests
     }
 
     [Fact]
-    public void Load_RegistersTheRequestAndTrucksFillTheShipyard()
-    {
-        TestHost.NewCampaign(out _, out _);
-        Shipyard yard = BuildTrade();
-        Assert.Equal("Trucks dispatched to deliver up to 40 Copper", Status(Request(yard, "Copper", "40")));
-        M.RunFrames(1f);
-        Assert.Equal(40, Cargo(yard, "Copper"));
-        Assert.Equal(960, R<ProductsManager>().GetStock(P("Copper")).Value);
-    }
-
-    [Fact]
     public void RequestedCargo_IsTruckedShippedAndFoundAtTheOtherHome()
     {
         TestHost.NewCampaign(out string h1, out string h2);
@@ -132,9 +121,11 @@ public class TradeTests
         Save();
         Load(h1);
         Shipyard yard = BuildTrade();
-        Request(yard, "Copper", "40");
+        int stock = R<ProductsManager>().GetStock(P("Copper")).Value;
+        Assert.Equal("Trucks dispatched to deliver up to 40 Copper", Status(Request(yard, "Copper", "40")));
         M.RunFrames(10f);
         Assert.Equal(40, Cargo(yard, "Copper"));
+        Assert.Equal(stock - 40, R<ProductsManager>().GetStock(P("Copper")).Value);
         M.RunFrames(130f);
         Assert.Equal(0, Cargo(yard, "Copper"));
         Assert.Equal(40, D(CampaignTrade.GetPending(Mf, h2))["Product_Copper"]);
@@ -156,7 +147,7 @@ public class TradeTests
         Assert.Same(R<ProtosDb>(), F("m_protosDb"));
         foreach (string f in new[] { "m_layoutEntityModelFactory", "m_portModelFactory", "m_transportModelFactory" })
             Assert.Same(M.AssetsDb, Traverse.Create(F(f)).Property("AssetsDb").GetValue());
-        Assert.True(g.TryGetTransportFor(R<ProtosDb>().GetOrThrow<IoPortShapeProto>(Mafi.Base.Ids.Transports.FlatPortShape), out TransportProto t));
+        Assert.True(((Dictionary<IoPortShapeProto, TransportProto>)F("m_shapeToTransport")).TryGetValue(R<ProtosDb>().GetOrThrow<IoPortShapeProto>(Mafi.Base.Ids.Transports.FlatPortShape), out TransportProto t));
         Assert.Equal(Mafi.Base.Ids.Transports.FlatConveyorT2.Value, t.Id.Value);
     }
 

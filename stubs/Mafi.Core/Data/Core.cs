@@ -13,7 +13,6 @@ namespace Mafi
         public readonly int RawValue;
         Fix32(int raw) => RawValue = raw;
         public static readonly Fix32 Zero = default, One = FromInt(1);
-        public static Fix32 FromRaw(int raw) => new(raw);
         public static Fix32 FromInt(int v) => new(v << 16);
         public static Fix32 FromDouble(double v) => new((int)Math.Round(v * 65536.0));
         public double ToDouble() => RawValue / 65536.0;

@@ -8,6 +8,7 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Entities.Static.Layout;
+using Mafi.Core.Factory.Machines;
 using Mafi.Core.Fleet;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;

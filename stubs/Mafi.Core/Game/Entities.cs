@@ -108,33 +108,6 @@ namespace Mafi.Core.Entities.Static
         Quantity RemoveAsMuchAs(Quantity quantity);
         Quantity RemoveAll();
     }
-
-    public class ProductBuffer : IProductBuffer
-    {
-        public ProductProto Product { get; }
-        public Quantity Quantity { get; private set; }
-        public Quantity Capacity { get; }
-        public Quantity FreeCapacity => Capacity - Quantity;
-        public ProductBuffer(ProductProto product, Quantity capacity) { Product = product; Capacity = capacity; }
-
-        // Returns what did not fit.
-        public Quantity StoreAsMuchAs(Quantity quantity)
-        {
-            var stored = quantity < FreeCapacity ? quantity : FreeCapacity;
-            Quantity += stored;
-            return quantity - stored;
-        }
-
-        public Quantity RemoveAsMuchAs(Quantity quantity)
-        {
-            var removed = quantity < Quantity ? quantity : Quantity;
-            Quantity -= removed;
-            return removed;
-        }
-
-        public Quantity RemoveAll() => RemoveAsMuchAs(Quantity);
-        public override string ToString() => Product?.Id + " " + Quantity + "/" + Capacity;
-    }
 }
 
 namespace Mafi.Core.Entities.Static.Layout

@@ -1,7 +1,8 @@
-// Stand-in for the host game (transports, machines, io ports), written from the mod's call sites.
+// Stand-in for the host game (transports, machine product buffers, io ports), written from the mod's call sites.
+using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
-using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Ports.Io;
+using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 
 namespace Mafi.Core.Ports.Io
@@ -33,8 +34,30 @@ namespace Mafi.Core.Factory.Transports
 
 namespace Mafi.Core.Factory.Machines
 {
-    public class MachineProto : LayoutEntityProto
+    public class ProductBuffer : IProductBuffer
     {
-        public MachineProto(ID id, Str strings, EntityLayout layout, EntityCosts costs, Gfx graphics) : base(id, strings, layout, costs, graphics) { }
+        public ProductProto Product { get; }
+        public Quantity Quantity { get; private set; }
+        public Quantity Capacity { get; }
+        public Quantity FreeCapacity => Capacity - Quantity;
+        public ProductBuffer(ProductProto product, Quantity capacity) { Product = product; Capacity = capacity; }
+
+        // Returns what did not fit.
+        public Quantity StoreAsMuchAs(Quantity quantity)
+        {
+            var stored = quantity < FreeCapacity ? quantity : FreeCapacity;
+            Quantity += stored;
+            return quantity - stored;
+        }
+
+        public Quantity RemoveAsMuchAs(Quantity quantity)
+        {
+            var removed = quantity < Quantity ? quantity : Quantity;
+            Quantity -= removed;
+            return removed;
+        }
+
+        public Quantity RemoveAll() => RemoveAsMuchAs(Quantity);
+        public override string ToString() => Product?.Id + " " + Quantity + "/" + Capacity;
     }
 }

@@ -33,8 +33,6 @@ namespace Mafi.Core.Game
     {
         public Stream Stream;
         public string FilePath;
-        public LoadGameArgs() { }
-        public LoadGameArgs(string filePath) { FilePath = filePath; Stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read); }
     }
 
     public static class GameBuilder

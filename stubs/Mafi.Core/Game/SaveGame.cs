@@ -56,8 +56,6 @@ namespace Mafi.Core.SaveGame
             }
             OnSaveDone?.Invoke(result);
         }
-
-        public void RequestRecoverySave() => RequestGameSave(GameName + RECOVERY_SAVE_SUFFIX);
     }
 
     public readonly struct SaveFileInfo
@@ -92,10 +90,7 @@ namespace Mafi.Core.SaveGame
     public sealed class FileSystemHelper : IFileSystemHelper
     {
         public const string SAVE_EXTENSION = ".save";
-        readonly string m_root;
-        public FileSystemHelper(string savesRootDir = null) => m_root = savesRootDir;
-        public static string DefaultSavesRootDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GameHost", "Saves");
-        public string SavesRootDir => m_root ?? DefaultSavesRootDir;
+        public string SavesRootDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GameHost", "Saves");
 
         public string GetSaveFilePath(string name, string gameName, bool isAutoSave) => Path.Combine(SavesRootDir, gameName, name + SAVE_EXTENSION);
 

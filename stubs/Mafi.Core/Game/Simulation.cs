@@ -78,15 +78,12 @@ namespace Mafi.Core.Simulation
         public GameDate CurrentDate { get; private set; }
         public Duration RealTime { get; private set; }
         public int TicksTillNextDay { get; private set; } = TICKS_PER_DAY;
-        public event Action NewDay;
 
         public void Tick()
         {
             CurrentDate = new GameDate(CurrentDate.TotalTicks + 1);
             RealTime = new Duration(RealTime.Ticks + 1);
-            if (--TicksTillNextDay > 0) return;
-            TicksTillNextDay = TICKS_PER_DAY;
-            NewDay?.Invoke();
+            if (--TicksTillNextDay <= 0) TicksTillNextDay = TICKS_PER_DAY;
         }
 
         public void RestoreStateForRecoverySave(GameDate currentDate, Duration realTime, int ticksTillNextDay)
@@ -104,7 +101,6 @@ namespace Mafi.Core.Simulation
         readonly EntitiesManager m_entities;
         readonly Mafi.Core.Vehicles.VehicleBuffersRegistry m_vehicleBuffers;
         readonly ProductsManager m_products;
-        public long StepsDone { get; private set; }
 
         public SimLoop(Calendar calendar, EntitiesManager entities, Mafi.Core.Vehicles.VehicleBuffersRegistry vehicleBuffers, ProductsManager products)
         { m_calendar = calendar; m_entities = entities; m_vehicleBuffers = vehicleBuffers; m_products = products; }
@@ -114,7 +110,6 @@ namespace Mafi.Core.Simulation
             m_calendar.Tick();
             m_vehicleBuffers.DeliverFrom(m_products);
             foreach (var entity in m_entities.GetAllEntitiesOfType<DynamicEntity>()) if (!entity.IsDestroyed) entity.SimUpdate();
-            StepsDone++;
         }
     }
 }

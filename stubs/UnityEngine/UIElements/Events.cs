@@ -10,9 +10,7 @@ namespace UnityEngine.UIElements
         public VisualElement target { get; internal set; }
         public VisualElement currentTarget { get; internal set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() => isPropagationStopped = isImmediatePropagationStopped = true;
     }
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 

@@ -15,7 +15,8 @@ namespace UnityEngine.UIElements
         public string tooltip { get; set; }
         public ElementStyle style { get; } = new ElementStyle();
         public VisualElement parent { get; private set; }
-        public Hierarchy hierarchy => new Hierarchy(this);
+        internal IPanel m_panelOfRoot;
+        public IPanel panel => m_panelOfRoot ?? parent?.panel;
         public int childCount => m_children.Count;
         public VisualElement this[int index] => m_children[index];
         public VisualElement ElementAt(int index) => m_children[index];
@@ -29,7 +30,6 @@ namespace UnityEngine.UIElements
             if (child == null || child.parent != this) throw new ArgumentException("The element is not a child of this element.");
             m_children.Remove(child); child.parent = null;
         }
-        public void RemoveAt(int index) => Remove(m_children[index]);
         public void Clear() { foreach (var c in m_children) c.parent = null; m_children.Clear(); }
         public void RemoveFromHierarchy() => parent?.Remove(this);
         public bool Contains(VisualElement child) { for (var p = child?.parent; p != null; p = p.parent) if (p == this) return true; return false; }
@@ -52,10 +52,9 @@ namespace UnityEngine.UIElements
         internal void Invoke(EventBase e)
         {
             foreach (var c in m_callbacks.ToArray())
-                if (!e.isImmediatePropagationStopped && c.type == e.GetType()) c.call(e);
+                if (c.type == e.GetType()) c.call(e);
         }
         public void AddManipulator(IManipulator manipulator) { if (manipulator != null) manipulator.target = this; }
-        public void RemoveManipulator(IManipulator manipulator) { if (manipulator != null) manipulator.target = null; }
 
         public IVisualElementScheduler schedule => new Scheduler(this);
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
@@ -94,7 +93,8 @@ namespace UnityEngine.UIElements
 
         internal static void RunFrame(double nowMs)
         {
-            foreach (var i in ScheduledItem.Items.ToArray()) if (i.isActive && i.Due(nowMs)) i.Run(nowMs);
+            // An item runs only while its element is attached to a panel; it waits while detached.
+            foreach (var i in ScheduledItem.Items.ToArray()) if (i.isActive && i.element.panel != null && i.Due(nowMs)) i.Run(nowMs);
             foreach (var e in s_dirty.ToArray())
             {
                 if (!e.ShownInHierarchy) continue;
@@ -105,28 +105,19 @@ namespace UnityEngine.UIElements
                 try { e.generateVisualContent(ctx); } catch (Exception x) { PlayerLoop.Report(x); }
             }
         }
-
-        public readonly struct Hierarchy
-        {
-            readonly VisualElement m_owner;
-            internal Hierarchy(VisualElement owner) => m_owner = owner;
-            public VisualElement parent => m_owner.parent;
-            public int childCount => m_owner.childCount;
-            public VisualElement this[int index] => m_owner[index];
-            public VisualElement ElementAt(int index) => m_owner[index];
-            public int IndexOf(VisualElement element) => m_owner.IndexOf(element);
-            public IEnumerable<VisualElement> Children() => m_owner.Children();
-            public void Add(VisualElement child) => m_owner.Add(child);
-            public void Insert(int index, VisualElement child) => m_owner.Insert(index, child);
-            public void Remove(VisualElement child) => m_owner.Remove(child);
-            public void RemoveAt(int index) => m_owner.RemoveAt(index);
-            public void Clear() => m_owner.Clear();
-        }
     }
 
     public class TextElement : VisualElement
     {
         public virtual string text { get; set; }
+    }
+
+    public interface IPanel { VisualElement visualTree { get; } }
+    // A panel the host makes for its UI root: the root and all its descendants are attached to it.
+    public sealed class RuntimePanel : IPanel
+    {
+        public VisualElement visualTree { get; }
+        public RuntimePanel(VisualElement root) { visualTree = root ?? throw new ArgumentNullException(nameof(root)); root.m_panelOfRoot = this; }
     }
 
     public interface IVisualElementScheduler { IVisualElementScheduledItem Execute(Action timerUpdateEvent); }
