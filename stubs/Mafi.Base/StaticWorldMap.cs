@@ -118,7 +118,9 @@ namespace Mafi.Base.Prototypes.World
             bool isFree(WorldMapLocation l) => l != m_map.HomeLocation && !l.EntityProto.HasValue && !l.Enemy.HasValue
                 && !(l.Loot.HasValue && l.Loot.Value.ProtosToUnlock.IsNotEmpty);
 
-            List<WorldMapLocation> freeIn(int start, int end) => m_map.Locations.Where(l => isFree(l) && m_kms.TryGetValue(l, out int k) && k >= start && k < end).ToList();
+            bool inBand(WorldMapLocation l, int start, int end) => m_kms.TryGetValue(l, out int k) && k >= start && k < end;
+
+            List<WorldMapLocation> freeIn(int start, int end) => m_map.Locations.Where(l => isFree(l) && inBand(l, start, end)).ToList();
 
             WorldMapLocation pick(List<WorldMapLocation> from)
             {
@@ -141,7 +143,7 @@ namespace Mafi.Base.Prototypes.World
             // Every mine and treasure in the band gets a guarding fleet; other free locations get one with the given probability.
             public void generateEnemies(int start, int end, float probability, Func<BattleFleet> fleet)
             {
-                foreach (var l in m_map.Locations.Where(l => l != m_map.HomeLocation && !l.Enemy.HasValue && m_kms.TryGetValue(l, out int k) && k >= start && k < end).ToList())
+                foreach (var l in m_map.Locations.Where(l => l != m_map.HomeLocation && !l.Enemy.HasValue && inBand(l, start, end)).ToList())
                     if (l.EntityProto.ValueOrNull is WorldMapMineProto || (l.Loot.ValueOrNull?.IsTreasure ?? false) || (isFree(l) && m_random.NextFloat() < probability)) l.Enemy = fleet();
             }
 
