@@ -391,18 +391,18 @@ namespace WorldGenPP.Campaign
         }
 
         private static MethodInfo s_storeProductMethod;
-        private static void DepositPending(
+        private static bool DepositPending(
             IEntitiesManager entities,
             ProtosDb protosDb,
             List<KeyValuePair<string, int>> pending)
         {
             // Null or empty pending is a no-op. The caller still clears and saves afterwards.
-            if (pending == null || pending.Count == 0) return;
+            if (pending == null || pending.Count == 0) return true;
             object shipyard = FindTradeShipyard(entities);
             if (shipyard == null)
             {
                 UnityEngine.Debug.Log("[WG++] DepositPending: trade shipyard not found; pending kept for next load");
-                return;
+                return false;
             }
             if (s_storeProductMethod == null)
             {
@@ -416,7 +416,7 @@ namespace WorldGenPP.Campaign
             if (s_storeProductMethod == null)
             {
                 UnityEngine.Debug.Log("[WG++] DepositPending: StoreProduct method not found");
-                return;
+                return false;
             }
             int ok = 0;
             foreach (var kv in pending)
@@ -438,6 +438,7 @@ namespace WorldGenPP.Campaign
                 }
                 catch (Exception ex) { UnityEngine.Debug.Log("[WG++] DepositPending entry " + kv.Key + " EXCEPTION: " + ex.Message); }
             }
+            return true;
         }
 
         // ----- lifecycle handlers -----
@@ -522,7 +523,7 @@ namespace WorldGenPP.Campaign
                     {
                         try
                         {
-                            DepositPending(entitiesRef, protosDbRef, pendingCopy);
+                            if (!DepositPending(entitiesRef, protosDbRef, pendingCopy)) return;
                             ClearPending(manifestRef, gameNameRef);
                             manifestRef.LastWriterReason = "trade_pending_deposited";
                             manifestRef.Save();
@@ -536,7 +537,7 @@ namespace WorldGenPP.Campaign
             // Pending is cleared even when entries were skipped because their product was unknown
             // or StoreProduct threw. It is kept only when DepositPending returns early because the
             // shipyard or StoreProduct is missing.
-            DepositPending(mgr.Entities, mgr.ProtosDb, list);
+            if (!DepositPending(mgr.Entities, mgr.ProtosDb, list)) return;
             ClearPending(mgr.ActiveCampaign, mgr.GameName);
             mgr.ActiveCampaign.LastWriterReason = "trade_pending_deposited";
             mgr.ActiveCampaign.Save();

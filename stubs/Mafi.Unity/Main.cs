@@ -281,6 +281,12 @@ namespace Mafi.Unity
             if (finish) rm.FinishResearch(node);
             return node;
         }
+        // The ship sails from wherever it is (the world included) to its assigned dock.
+        public static bool SendShipHome()
+        {
+            var ship = main.Resolver.Resolve<EntitiesManager>().GetAllEntitiesOfType<BattleShip>().FirstOrDefault(s => !s.IsDestroyed);
+            return ship != null && ship.AssignedDock.HasValue && ship.NavigateToDock(ship.AssignedDock.Value);
+        }
         public static void StoreInStorage(ProductQuantity products) => main.Resolver.Resolve<ProductsManager>().AddStock(products.Product, products.Quantity);
         public static void CheatAddUnity(int amount) => main.Resolver.Resolve<Mafi.Core.Population.UpointsManager>().Cheat_addUnityOnce(Upoints.FromInt(amount));
         public static void PointerDown(UnityEngine.UIElements.VisualElement target, Vector2 position) => UnityEngine.UIElements.PointerInput.Down(target, position);

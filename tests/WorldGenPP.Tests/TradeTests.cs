@@ -297,6 +297,22 @@ public class TradeTests
     }
 
     [Fact]
+    public void PendingCargo_WaitsForATradeShipyard_AndArrivesOnALaterLoad()
+    {
+        TestHost.NewCampaign(out _, out string h2);
+        CampaignTrade.SetPending(Mf, h2, new[] { Kv("Copper", 7) });
+        Mf.Save();
+        Load(h2);
+        Assert.Equal(7, D(CampaignTrade.GetPending(Mf, h2))["Product_Copper"]);
+        BuildTrade();
+        Save();
+        Load(h2);
+        M.RunFrames(20f);
+        Assert.Equal(7, Cargo(Trade, "Copper"));
+        Assert.Empty(CampaignTrade.GetPending(Mf, h2));
+    }
+
+    [Fact]
     public void CargoLoadedButNeverCommitted_IsCommittedOnTheNextLoad()
     {
         TestHost.NewCampaign(out string h1, out string h2);
