@@ -7,10 +7,10 @@ using UnityEngine;
 namespace WorldGenPP;
 
 /// <summary>
-/// Translates the mod's UI texts. The mod ships one table per language as
-/// Translations/&lt;language code&gt;.txt beside its assembly, one "English text=translated text"
-/// pair a line (\n in either side stands for a line break). A text with no entry, or a language
-/// with no table, stays as it is.
+/// Translates the mod's UI texts from a table for the game's language, read from
+/// Translations/&lt;language code&gt;.txt beside the assembly when such a file is there: one
+/// "English text=translated text" pair a line (\n in either side stands for a line break). A text
+/// with no entry, or a language with no table, stays as it is.
 /// </summary>
 public static class ModTranslation
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using HarmonyLib;
 using Mafi;
 using Mafi.Core.Mods;
@@ -31,9 +32,10 @@ public sealed class WorldGenPPMod : IMod
         LayoutEntityBlueprintGeneratorPatch.Apply(harmony);
         HomeShipyardTradeInspectorPatch.Apply(harmony);
         TradeShipSpawner.Apply(harmony, manifest.RootDirPath);
-        var setupGame = AccessTools.Method(AccessTools.TypeByName("Mafi.Unity.Main"), "SetupGame");
+        const string feature = "WorldGen++ campaign and fuel scaling";
+        var setupGame = WorldGenReflection.GetMethodOrWarn(WorldGenReflection.GetTypeOrWarn("Mafi.Unity.Main, Mafi.Unity", feature),
+            "SetupGame", BindingFlags.NonPublic | BindingFlags.Instance, feature);
         if (setupGame != null) harmony.Patch(setupGame, postfix: new HarmonyMethod(typeof(WorldGenPPMod), nameof(SetupGamePostfix)));
-        else Debug.Log("[WG++] Main.SetupGame not found: campaign and fuel scaling disabled");
     }
 
     public void RegisterPrototypes(ProtoRegistrator registrator)

@@ -14,8 +14,8 @@ namespace WorldGenPP;
 /// </summary>
 public static class WorldGenSettings
 {
-    public const int VanillaWorldSize = 4096;
-    public const int VanillaNodes = 70;
+    private const int VanillaWorldSize = 4096;
+    private const int VanillaNodes = 70;
 
     public static bool Enabled = false;
     public static int WorldSize = VanillaWorldSize;
@@ -64,7 +64,6 @@ public static class WorldGenSettings
 
     public static void ApplyPreset(int index)
     {
-        if (index < 0 || index >= s_presets.Length) return;
         int[] p = s_presets[index];
         WorldSize = p[0];
         MaxNodes = Math.Clamp(p[1], GetMinNodesForSize(WorldSize), GetMaxNodesForSize(WorldSize));
@@ -170,7 +169,7 @@ public static class WorldGenSettings
     private static string ProfileFile(int slot) =>
         Path.Combine(Path.GetDirectoryName(CampaignPaths.Root) ?? "", "worldgen_profile_" + (slot + 1) + ".txt");
 
-    public static bool HasProfile(int slot) => slot >= 0 && slot < 3 && File.Exists(ProfileFile(slot));
+    public static bool HasProfile(int slot) => File.Exists(ProfileFile(slot));
 
     public static string GetProfileName(int slot)
     {
@@ -181,12 +180,11 @@ public static class WorldGenSettings
 
     public static bool SaveProfile(int slot, string name)
     {
-        if (slot < 0 || slot >= 3) return false;
         try
         {
             ResizePOISelections();
             var lines = new List<string> {
-                "name=" + (name ?? "").Replace("\n", " ").Replace("\r", " "),
+                "name=" + name,
                 "world_size=" + WorldSize, "max_nodes=" + MaxNodes, "node_spacing=" + NodeSpacing,
                 "max_villages=" + MaxVillages, "max_poi=" + MaxPOI, "wrecks=" + CargoShipWrecks,
                 "treasure=" + TreasureNodes, "loot=" + LootMultiplier, "max_pirates=" + MaxPirates,

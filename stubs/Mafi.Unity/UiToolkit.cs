@@ -398,7 +398,6 @@ namespace Mafi.Unity.UiToolkit
         internal void Show(Window window) { m_openWindows.Add(window); RootElement.Add(window.RootElement); }
         internal void Hide(Window window) { m_openWindows.Remove(window); window.RootElement.RemoveFromHierarchy(); }
         public void AddComponent(UiComponent component) => RootElement.Add(component.RootElement);
-        public void RemoveComponent(UiComponent component) => component.RootElement.RemoveFromHierarchy();
         public void CloseAllWindows() { for (int i = m_openWindows.Count - 1; i >= 0; i--) if (i < m_openWindows.Count) m_openWindows[i].CloseNoFade(); }
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public static readonly List<string> Lines = new List<string>();
         public static void Log(object message) => Write(message?.ToString() ?? "Null");
-        public static void LogWarning(object message) => Write(message?.ToString() ?? "Null");
         public static void LogError(object message) => Write(message?.ToString() ?? "Null");
         static void Write(string s) { lock (Lines) Lines.Add(s); Console.WriteLine(s); }
     }
@@ -53,11 +52,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 }

@@ -52,15 +52,12 @@ namespace UnityEngine
             if (c is MonoBehaviour mb) PlayerLoop.Call(mb, "Awake");
             return c;
         }
-        public T GetComponent<T>() { foreach (var c in components) if (c is T t) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c)) return c; return null; }
     }
 
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public override string name { get => gameObject?.name; set { if (gameObject != null) gameObject.name = value; } }
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
     public class Behaviour : Component

@@ -13,8 +13,7 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Now += deltaTime;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = (float)Now;
-            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+            Time.unscaledDeltaTime = deltaTime;
             Time.frameCount++;
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.components.ToArray())

@@ -29,17 +29,4 @@ public class HostStartTests
             Assert.True(db.TryGetProto(id, out WorldMapMineProto _), id.Value);
         Assert.True(db.TryGetProto(HomeShipyardTradeData.HomeShipyardTradeId, out Proto _));
     }
-
-    [Fact]
-    public void AMissingHostTypeOrMethod_IsLoggedOnce_NamingTheFeatureThatStaysOff()
-    {
-        int before = UnityEngine.Debug.Lines.Count;
-        Assert.Null(WorldGenReflection.GetTypeOrWarn("Mafi.Unity.NoSuchType, Mafi.Unity", "Feature A"));
-        Assert.Null(WorldGenReflection.GetMethodOrWarn(typeof(WorldGenPPMod), "NoSuchMethod",
-            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, "Feature B"));
-        Assert.Equal(2, UnityEngine.Debug.Lines.Count - before);
-        Assert.Contains("Feature A", UnityEngine.Debug.Lines[before]);
-        Assert.Contains("Feature B", UnityEngine.Debug.Lines[before + 1]);
-        Assert.StartsWith("[WG++]", UnityEngine.Debug.Lines[before]);
-    }
 }

@@ -141,7 +141,9 @@ public class TradeTests
     public void BlueprintGenerator_IsBuiltWithTheGivenAssetsDb()
     {
         TestHost.ResetSettings();
+        int before = UnityEngine.Debug.Lines.Count;
         TestHost.NewGame("Blueprint-" + System.Guid.NewGuid().ToString("N"));
+        Assert.DoesNotContain(UnityEngine.Debug.Lines.Skip(before), l => l.Contains("LayoutEntityBlueprintGeneratorPatch"));
         var g = M.BlueprintGenerator;
         object F(string name) => AccessTools.Field(typeof(LayoutEntityBlueprintGenerator), name).GetValue(g);
         Assert.Same(R<ProtosDb>(), F("m_protosDb"));

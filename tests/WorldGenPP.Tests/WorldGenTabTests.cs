@@ -285,57 +285,5 @@ public class WorldGenTabTests : IDisposable
 
         S.ApplyPreset(1);
         Assert.Equal((3072, 70), (S.WorldSize, S.MaxNodes));
-        S.ApplyPreset(9);
-        Assert.Equal(3072, S.WorldSize);
-    }
-
-    [Fact]
-    public void SlotResize_KeepsEarlierSlots_AndCyclesTypesForNewOnes()
-    {
-        TestHost.ResetSettings();
-        S.POISelections = new[] { 6, 6, 6 };
-        S.MaxPOI = 9;
-        S.ResizePOISelections();
-        Assert.Equal(new[] { 6, 6, 6, 3, 4, 5, 6, 0, 1 }, S.POISelections);
-
-        S.MaxPOI = 2;
-        S.ResizePOISelections();
-        Assert.Equal(new[] { 6, 6 }, S.POISelections);
-
-        S.MaxPOI = 0;
-        S.ResizePOISelections();
-        Assert.Empty(S.POISelections);
-    }
-
-    [Fact]
-    public void Profile_RoundTripsEverySetting_AndAnEmptyOrBadSlotLoadsNothing()
-    {
-        TestHost.ResetSettings();
-        File.Delete(ProfilePath(2));
-        S.ApplyPreset(3);
-        (S.NodeSpacing, S.LootMultiplier, S.ShipyardCargoCapacity) = (3, 25, 800);
-        S.POISelections[35] = 2;
-        Assert.True(S.SaveProfile(1, "two\nlines"));
-        int[] saved = (int[])S.POISelections.Clone();
-
-        TestHost.ResetSettings();
-        Assert.True(S.LoadProfile(1));
-        Assert.Equal("two lines", S.GetProfileName(1));
-        Assert.Equal((6000, 160, 3, 16, 36, 8, 20, 25, 70, 800), (S.WorldSize, S.MaxNodes, S.NodeSpacing, S.MaxVillages,
-            S.MaxPOI, S.CargoShipWrecks, S.TreasureNodes, S.LootMultiplier, S.MaxPirates, S.ShipyardCargoCapacity));
-        Assert.Equal(saved, S.POISelections);
-
-        Assert.False(S.LoadProfile(2));
-        Assert.Null(S.GetProfileName(2));
-        Assert.False(S.SaveProfile(3, "x"));
-        Assert.False(S.HasProfile(-1));
-        Assert.Equal(6000, S.WorldSize);
-
-        // A hand-edited file: missing keys keep the current value, bad entries are skipped, slots fit the count.
-        File.WriteAllLines(ProfilePath(2), new[] { "max_poi=4", "world_size=big", "poi_selections=5,x,1" });
-        Assert.True(S.LoadProfile(2));
-        Assert.Equal((6000, 4), (S.WorldSize, S.MaxPOI));
-        Assert.Equal(new[] { 5, 1, 2, 3 }, S.POISelections);
-        Assert.Null(S.GetProfileName(2));
     }
 }

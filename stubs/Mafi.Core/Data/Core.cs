@@ -131,7 +131,6 @@ namespace Mafi
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Error(string message) => write("ERROR", message);
         public static void Warning(string message) => write("WARNING", message);
-        public static void Info(string message) => write("INFO", message);
         static void write(string level, string message)
         {
             string line = "[" + level + "] " + message;

@@ -97,9 +97,6 @@ namespace Mafi.Serialization
         readonly Queue<(object, Action<object, BlobWriter>)> m_pending = new();
         public BlobWriter(Stream stream) => m_writer = new BinaryWriter(stream, Encoding.UTF8, true);
         public void WriteInt(int v) => m_writer.Write(v);
-        public void WriteLong(long v) => m_writer.Write(v);
-        public void WriteBool(bool v) => m_writer.Write(v);
-        public void WriteString(string v) => m_writer.Write(v ?? "");
 
         public bool TryStartClassSerialization(object value)
         {
@@ -126,9 +123,6 @@ namespace Mafi.Serialization
         readonly Queue<(object, Action<object, BlobReader>)> m_pending = new();
         public BlobReader(Stream stream) => m_reader = new BinaryReader(stream, Encoding.UTF8, true);
         public int ReadInt() => m_reader.ReadInt32();
-        public long ReadLong() => m_reader.ReadInt64();
-        public bool ReadBool() => m_reader.ReadBoolean();
-        public string ReadString() => m_reader.ReadString();
 
         public bool TryStartClassDeserialization<T>(out T value)
         {

@@ -15,7 +15,6 @@ namespace UnityEngine.UIElements
     {
         float m_degrees;
         public static Angle Degrees(float value) => new Angle { m_degrees = value };
-        public float ToDegrees() => m_degrees;
         public override string ToString() => Vector2.F(m_degrees) + "deg";
     }
 

@@ -54,7 +54,6 @@ namespace UnityEngine.UIElements
             foreach (var c in m_callbacks.ToArray())
                 if (c.type == e.GetType()) c.call(e);
         }
-        public void AddManipulator(IManipulator manipulator) { if (manipulator != null) manipulator.target = this; }
 
         public IVisualElementScheduler schedule => new Scheduler(this);
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
