@@ -25,9 +25,7 @@ namespace UnityEngine.UIElements
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent> { public int pointerId { get; internal set; } }
 
-    public interface IManipulator { VisualElement target { get; set; } }
-
-    public abstract class Manipulator : IManipulator
+    public abstract class Manipulator
     {
         VisualElement m_target;
         public VisualElement target
