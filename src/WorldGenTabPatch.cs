@@ -449,7 +449,6 @@ namespace WorldGenPP
                     var newV = Mathf.RoundToInt(val);
                     if (newV == WorldGenSettings.MaxNodes) return;
                     WorldGenSettings.MaxNodes = newV;
-                    RefreshPreview();
                     if (s_entityContainer != null)
                     {
                         // Fewer nodes can shrink the entity budget, so entity counts are clamped
@@ -458,6 +457,7 @@ namespace WorldGenPP
                         s_entityContainer.Clear();
                         BuildEntitySliders();
                     }
+                    RefreshPreview();
                 },
                 "Total locations on the world map. Range depends on world size. Vanilla: 71"));
         }
@@ -661,8 +661,9 @@ namespace WorldGenPP
             Func<Percent, LocStrFormatted> formatter, Action<float> onChange, string? tooltip = null)
         {
             // A degenerate range such as min == max == 3 is widened to 3..4 so the slider always
-            // has a span. The callers pass Math.Max(min, max), which can produce equal bounds when
-            // the budget is exhausted.
+            // has a span; a drag past the real maximum snaps back to it. The callers pass
+            // Math.Max(min, max), which can produce equal bounds when the budget is exhausted.
+            float realMax = max;
             if (max <= min) max = min + 1f;
             float clamped = Mathf.Clamp(value, min, max);
             var slider = new Slider()
@@ -676,7 +677,7 @@ namespace WorldGenPP
             slider.Value(lastRounded);
             slider.OnValueChanged((oldVal, newVal) =>
             {
-                int newRounded = Mathf.RoundToInt(newVal);
+                int newRounded = Mathf.RoundToInt(Math.Min(newVal, realMax));
                 if (newRounded == lastRounded)
                 {
                     // Float noise, not a real integer change — silently correct to prevent loop
