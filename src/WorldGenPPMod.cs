@@ -49,6 +49,9 @@ public sealed class WorldGenPPMod : IMod
         try
         {
             CampaignManager.Reset();
+            // A campaign picked in the New Game window is for the game it starts; a loaded save
+            // finds its own campaign by name.
+            if (isLoadedGame) WorldGenSettings.CampaignMode = 0;
             HomeShipyardTradeInspectorPatch.ClearStatesForReset();
             CampaignManager.Initialize(resolver);
             CampaignHudButton.CreateAndAttach(resolver.Resolve<HudController>(), resolver.Resolve<UiRoot>(),

@@ -236,9 +236,9 @@ namespace WorldGenPP.Campaign
 
         public bool OnEscape()
         {
-            // The handler is cleared on any Escape, even one ignored in the opening frame, so that
-            // Escape falls through to other handlers.
-            if (m_escRegistered)
+            // The handler is kept through an Escape ignored in the opening frame, so a later Escape
+            // still closes the window; any other Escape clears it.
+            if (m_escRegistered && Time.frameCount > m_openFrame)
             {
                 try { m_escapeManager?.ClearRootEscapeHandler(this); }
                 catch (Exception e) { Debug.Log("[WG++] OnEscape ClearRootEscapeHandler EXCEPTION: " + e.Message); }

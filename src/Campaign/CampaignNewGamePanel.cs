@@ -7,6 +7,7 @@ using Mafi.Unity.UiToolkit;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
+using WorldGenPP.Ui;
 
 namespace WorldGenPP.Campaign
 {
@@ -134,9 +135,7 @@ namespace WorldGenPP.Campaign
             nameRow.Add(new Label(Loc("Campaign name")).Width(40.Percent()));
             var nameField = new TextField();
             nameField.Placeholder(Loc("e.g. Twin Coast"));
-            // The saved name is passed through Loc, so a name that matches a translation key shows
-            // the translated text.
-            nameField.Value(Loc(s_localCampaignName));
+            nameField.Value(s_localCampaignName.AsLoc());
             nameField.MaxWidth(new Px(260f));
             nameField.OnValueChanged(val =>
             {

@@ -450,25 +450,28 @@ namespace WorldGenPP.Campaign
             if (string.IsNullOrEmpty(mgr.GameName)) return;
 
             // Recovery: cargo that was loaded onto the ship but never committed
-            // (the ship had not left dock) is committed to the other home's
-            // pending here.
+            // (the ship had not left dock) is committed to the pending of the
+            // home it was bound for here.
             try
             {
                 // This covers loaded-on-ship left behind when a session ended between onArrived
-                // and onLeftDock. It commits the cargo as if the ship had left. It runs before the
+                // and onLeftDock. It commits the cargo as if the ship had left the home that
+                // loaded it, so cargo the other home loaded is for this one. It runs before the
                 // deposit below so that both steps happen in the same load.
                 var receivedDest = GetLoadedOnShip(mgr.ActiveCampaign);
-                if (receivedDest.Count > 0 && !string.IsNullOrEmpty(mgr.OtherHomeName))
+                string destHome = mgr.ActiveCampaign.Shared.TryGetValue(KEY_LOADED_ON_SHIP + "_by", out string loadedBy)
+                    && !string.IsNullOrEmpty(loadedBy) && loadedBy != mgr.GameName ? mgr.GameName : mgr.OtherHomeName;
+                if (receivedDest.Count > 0 && !string.IsNullOrEmpty(destHome))
                 {
-                    // Append to pending(other).
-                    var pending = GetPending(mgr.ActiveCampaign, mgr.OtherHomeName);
+                    // Append to pending(destination).
+                    var pending = GetPending(mgr.ActiveCampaign, destHome);
                     var combined = new Dictionary<string, int>();
                     // Summing by product key merges duplicates. Example: pending "a:3" plus loaded
                     // "a:2,b:1" gives "a:5,b:1". The sum is an unchecked int, so very large totals
                     // can wrap.
                     foreach (var kv in pending) combined[kv.Key] = (combined.TryGetValue(kv.Key, out int ex) ? ex : 0) + kv.Value;
                     foreach (var kv in receivedDest) combined[kv.Key] = (combined.TryGetValue(kv.Key, out int ex) ? ex : 0) + kv.Value;
-                    SetPending(mgr.ActiveCampaign, mgr.OtherHomeName, combined.Select(p => new KeyValuePair<string,int>(p.Key, p.Value)));
+                    SetPending(mgr.ActiveCampaign, destHome, combined.Select(p => new KeyValuePair<string,int>(p.Key, p.Value)));
 
                     // Snapshot current-trip = receivedDest.
                     SetCurrentTripCargo(mgr.ActiveCampaign, receivedDest);
@@ -603,7 +606,7 @@ namespace WorldGenPP.Campaign
                     TradeShipSpawner.SpawnDeparture(
                         shipyardEnt,
                         // onArrived: drain shipyard, write loaded-on-ship (merged
-                        // with any prior leftover).
+                        // with any prior leftover) and the home that loaded it.
                         () =>
                         {
                             try
@@ -620,6 +623,7 @@ namespace WorldGenPP.Campaign
                                 foreach (var kv in existing) combined[kv.Key] = (combined.TryGetValue(kv.Key, out int ex) ? ex : 0) + kv.Value;
                                 foreach (var kv in loaded)   combined[kv.Key] = (combined.TryGetValue(kv.Key, out int ex) ? ex : 0) + kv.Value;
                                 SetLoadedOnShip(manifestRef, combined.Select(p => new KeyValuePair<string,int>(p.Key, p.Value)));
+                                manifestRef.Shared[KEY_LOADED_ON_SHIP + "_by"] = gameNameRef;
                                 manifestRef.LastWriterReason = KEY_LOADED_ON_SHIP;
                                 manifestRef.Save();
                             }

@@ -257,6 +257,7 @@ namespace WorldGenPP.Campaign
             public PanelWithHeader HubPanel;
             public PanelWithHeader VoyagePanel;
             public PanelWithHeader CargoPanel;   // captured game "Cargo" panel; null until found per-inspector
+            public int CargoIndex = -1;          // Cargo's place before it was moved below Voyage
             public SingleProductPickerUi ProductPicker;
             public TextField QuantityField;
             public Label StatusLabel;
@@ -349,9 +350,9 @@ namespace WorldGenPP.Campaign
                     }
                 }
 
-                // Reorder panels so Cargo sits below our Ship Voyage panel. Match by root
-                // element rather than by wrapper object.
-                if (isTrade && state.CargoPanel != null && state.VoyagePanel != null)
+                // Reorder panels so Cargo sits below our Ship Voyage panel, and back in its place
+                // on a vanilla shipyard. Match by root element rather than by wrapper object.
+                if (state.CargoPanel != null && state.VoyagePanel != null)
                 {
                     try
                     {
@@ -368,10 +369,16 @@ namespace WorldGenPP.Campaign
                             // The panel is moved only when Cargo currently sits above Voyage.
                             // Remove then Add appends it as the last child, so repeated
                             // activations leave the order stable.
-                            if (voyageIdx >= 0 && cargoIdx >= 0 && cargoIdx < voyageIdx)
+                            if (isTrade && voyageIdx >= 0 && cargoIdx >= 0 && cargoIdx < voyageIdx)
                             {
+                                state.CargoIndex = cargoIdx;
                                 parent.Remove(cargoEl);
                                 parent.Add(cargoEl);
+                            }
+                            else if (!isTrade && state.CargoIndex >= 0 && cargoIdx > voyageIdx)
+                            {
+                                parent.Remove(cargoEl);
+                                parent.Insert(state.CargoIndex, cargoEl);
                             }
                         }
                     }

@@ -132,7 +132,6 @@ namespace WorldGenPP.Campaign
                             {
                                 long origPos = 0;
                                 try { origPos = fs.Position; } catch { origPos = 0; }
-                                fs.Dispose();
 
                                 var ms = new System.IO.MemoryStream(bytes, 0, bytes.Length, writable: false, publiclyVisible: false);
                                 if (origPos > 0 && origPos < ms.Length) ms.Position = origPos;
@@ -143,6 +142,9 @@ namespace WorldGenPP.Campaign
                                 if (loadArgsField != null)
                                 {
                                     loadArgsField.SetValue(loadArgs, ms);
+                                    // Closed only once the swap went through, so a failed swap
+                                    // still leaves the loader a readable file.
+                                    fs.Dispose();
                                 }
                                 else Debug.Log("[WG++] Switch: LoadGameArgs.Stream field not found, fallback to disk");
                             }

@@ -262,7 +262,7 @@ namespace WorldGenPP.Campaign
                 bool wasAtWorld = bs.IsAtWorld;
 
                 // OriginalDock may be null when the ship had no dock; then it is never sent back
-                // and Tick never stops tracking it.
+                // and Tick stops tracking it once it reaches ReturningHome.
                 ShipState state = new ShipState
                 {
                     Ship = bs,
@@ -274,11 +274,6 @@ namespace WorldGenPP.Campaign
                     TimeInPhase = 0f,
                     LeavesToWorld = leavesToWorld
                 };
-                // Stored before any ship call, so an exception below leaves the ship tracked while
-                // the catch fires the callbacks at once; later phases then call PendingOnArrived
-                // and PendingOnLeftDock a second time.
-                m_shipStates[bs.Id.Value] = state;
-
                 // The flag is on only while AssignToNewShipyard runs, and finally clears it even
                 // if that call throws.
                 HomeShipyardTradeInspectorPatch.s_allowPrimaryOverride = true;
@@ -290,6 +285,9 @@ namespace WorldGenPP.Campaign
                 {
                     HomeShipyardTradeInspectorPatch.s_allowPrimaryOverride = false;
                 }
+                // Stored once the assignment went through, so if it throws the catch fires the
+                // callbacks with nothing tracked that could fire them a second time.
+                m_shipStates[bs.Id.Value] = state;
 
                 // Only do the SetAtHomeAtMapEdge reposition when the ship was
                 // at the world — it sits stationary in AtMapEdge state and
@@ -358,13 +356,16 @@ namespace WorldGenPP.Campaign
                     state.TimeInPhase += 5f;
                     AdvancePhase(state);
                     // Once the ship has left the trade dock and is docked back at
-                    // its recorded OriginalDock, our job is done: stop tracking it.
-                    if (state.Phase != Phase.GoingToTrade
+                    // its recorded OriginalDock, or is returning with no home dock left to
+                    // reach, our job is done: stop tracking it.
+                    if ((state.Phase != Phase.GoingToTrade
                         && state.Phase != Phase.AtTradeDock
                         && state.Ship.IsDocked
                         && state.Ship.AssignedDock.HasValue
                         && state.OriginalDock != null
                         && state.Ship.AssignedDock.Value == state.OriginalDock)
+                        || (state.Phase == Phase.ReturningHome
+                        && (state.OriginalDock == null || state.OriginalDock.IsDestroyed)))
                     {
                         (toRemove ?? (toRemove = new List<int>())).Add(kv.Key);
                     }
@@ -469,8 +470,8 @@ namespace WorldGenPP.Campaign
                             try { bs.NavigateToDock((IDockEntity)state.OriginalDock); }
                             catch (Exception ex) { UnityEngine.Debug.Log("[WG++] Return NavigateToDock EXCEPTION: " + ex.Message); }
                         }
-                        // Moves on even if the home dock is gone; without OriginalDock the state
-                        // is then never removed.
+                        // Moves on even if the home dock is gone; without OriginalDock Tick then
+                        // drops the state.
                         state.Phase = Phase.ReturningHome;
                         state.TimeInPhase = 0f;
                     }

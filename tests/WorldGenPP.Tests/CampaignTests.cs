@@ -166,6 +166,11 @@ public class CampaignTests
         string solo = "Solo-" + Tag();
         TestHost.NewGame(solo);
         Save(solo);
+        // A campaign picked in the New Game window and backed out of is not applied to a loaded save.
+        UiComponent panel = Panel(out var window);
+        Player.Click(Button(panel, "New campaign (Home 1)"));
+        Player.Type(Find<TextField>(panel), "Backed out " + Tag());
+        window.Close();
         TestHost.Main.LoadGame(SaveOf(solo));
         Assert.Equal(solo, GameName);
         Assert.False(CampaignManager.Current.IsInCampaign);

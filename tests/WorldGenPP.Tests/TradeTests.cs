@@ -325,6 +325,16 @@ public class TradeTests
         Assert.Equal(new Dictionary<string, int> { ["Product_Copper"] = 6, ["Product_Sand"] = 2 }, D(CampaignTrade.GetPending(Mf, h1)));
         Assert.Empty(CampaignTrade.GetLoadedOnShip(Mf));
         Assert.Equal("Product_Copper:5,Product_Sand:2", Mf.Shared[CampaignTrade.KEY_LAST_SHIPPED]);
+
+        // Loaded here, then a switch before the ship left: the cargo still goes on to the other home.
+        Store(BuildTrade(), "Copper", 7);
+        CampaignTrade.SetRemainingSeconds(Mf, 5);
+        Assert.True(CampaignTrade.MaybeFireTimer(CampaignManager.Current));
+        for (int i = 0; i < 60 && CampaignTrade.GetLoadedOnShip(Mf).Count == 0; i++) M.RunFrames(0.5f);
+        CampaignSwitchOrchestrator.RequestSwitchToOtherHome();
+        Assert.Equal(h1, CampaignManager.Current.GameName);
+        Assert.Empty(CampaignTrade.GetPending(Mf, h2));
+        Assert.Equal(13, D(CampaignTrade.GetPending(Mf, h1))["Product_Copper"]);
     }
 
     [Fact]
@@ -345,6 +355,14 @@ public class TradeTests
         Assert.True(Ship.IsAtWorld);
         M.RunFrames(70f);
         Assert.True(Ship.IsDocked && Ship.AssignedDock.Value == Home);
+        Assert.False(g.IsShipBusy());
+
+        // With the home dock demolished, the visit still ends once the ship is back from the world.
+        R<EntitiesManager>().RemoveAndDestroyEntityNoChecks(Home, EntityRemoveReason.Remove);
+        Visit("homeless");
+        M.RunFrames(90f);
+        Player.SendShipHome();
+        M.RunFrames(20f);
         Assert.False(g.IsShipBusy());
 
         calls.Clear();
