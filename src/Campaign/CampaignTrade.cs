@@ -27,6 +27,8 @@ namespace WorldGenPP.Campaign
         // onLeftDock when delivery is committed (appended to pending).
         // Survives game exit/keep-playing/crash.
         public const string KEY_LOADED_ON_SHIP    = "trade_loaded_on_ship";
+        // The home whose onArrived last wrote loaded-on-ship.
+        public const string KEY_LOADED_ON_SHIP_BY = "trade_loaded_on_ship_by";
         // Active trip cargo list. Survives session re-entry during transit.
         public const string KEY_CURRENT_TRIP_CARGO = "trade_current_trip_cargo";
         private const int TICK_SECONDS = 5;
@@ -459,7 +461,7 @@ namespace WorldGenPP.Campaign
                 // loaded it, so cargo the other home loaded is for this one. It runs before the
                 // deposit below so that both steps happen in the same load.
                 var receivedDest = GetLoadedOnShip(mgr.ActiveCampaign);
-                string destHome = mgr.ActiveCampaign.Shared.TryGetValue(KEY_LOADED_ON_SHIP + "_by", out string loadedBy)
+                string destHome = mgr.ActiveCampaign.Shared.TryGetValue(KEY_LOADED_ON_SHIP_BY, out string loadedBy)
                     && !string.IsNullOrEmpty(loadedBy) && loadedBy != mgr.GameName ? mgr.GameName : mgr.OtherHomeName;
                 if (receivedDest.Count > 0 && !string.IsNullOrEmpty(destHome))
                 {
@@ -623,7 +625,7 @@ namespace WorldGenPP.Campaign
                                 foreach (var kv in existing) combined[kv.Key] = (combined.TryGetValue(kv.Key, out int ex) ? ex : 0) + kv.Value;
                                 foreach (var kv in loaded)   combined[kv.Key] = (combined.TryGetValue(kv.Key, out int ex) ? ex : 0) + kv.Value;
                                 SetLoadedOnShip(manifestRef, combined.Select(p => new KeyValuePair<string,int>(p.Key, p.Value)));
-                                manifestRef.Shared[KEY_LOADED_ON_SHIP + "_by"] = gameNameRef;
+                                manifestRef.Shared[KEY_LOADED_ON_SHIP_BY] = gameNameRef;
                                 manifestRef.LastWriterReason = KEY_LOADED_ON_SHIP;
                                 manifestRef.Save();
                             }
