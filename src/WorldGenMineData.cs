@@ -74,7 +74,7 @@ public class WorldGenMineData : IModData
         var catId = new Proto.ID(mineId.Value);
         var upointsCat = db.Add(
             new UpointsCategoryProto(
-                (Proto.ID)catId,
+                catId,
                 product.Graphics.IconPath,
                 statsCat,
                 hasStaticEffect: false),

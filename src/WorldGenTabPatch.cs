@@ -399,38 +399,38 @@ namespace WorldGenPP
             s_mainContainer.Clear();
 
             // --- Preset row ---
-                s_mainContainer.Add(MakePresetRow());
+            s_mainContainer.Add(MakePresetRow());
 
-                // --- World Shape ---
-                s_mainContainer.Add(new Title(Loc("World Shape")));
-                s_mainContainer.Add(MakeSlider(
-                    "World Size", 2048f, 6000f, WorldGenSettings.WorldSize,
-                    pct => Mathf.RoundToInt(2048f + pct.ToFloat() * (6000f - 2048f)).ToString().AsLoc(),
-                    val =>
-                    {
-                        var newV = Mathf.RoundToInt(val);
-                        if (newV == WorldGenSettings.WorldSize) return;
-                        WorldGenSettings.WorldSize = newV;
-                        // World size sets the node range, so the Max Nodes slider is rebuilt, and
-                        // MaxNodes is clamped to the new range there; the entities then follow its budget.
-                        RebuildMaxNodesSlider();
-                        BuildRestAndEntities();
-                        RefreshPreview();
-                    },
-                    "How big the world map is. Larger = more room for nodes. Vanilla: 4096"));
+            // --- World Shape ---
+            s_mainContainer.Add(new Title(Loc("World Shape")));
+            s_mainContainer.Add(MakeSlider(
+                "World Size", 2048f, 6000f, WorldGenSettings.WorldSize,
+                pct => Mathf.RoundToInt(2048f + pct.ToFloat() * (6000f - 2048f)).ToString().AsLoc(),
+                val =>
+                {
+                    var newV = Mathf.RoundToInt(val);
+                    if (newV == WorldGenSettings.WorldSize) return;
+                    WorldGenSettings.WorldSize = newV;
+                    // World size sets the node range, so the Max Nodes slider is rebuilt, and
+                    // MaxNodes is clamped to the new range there; the entities then follow its budget.
+                    RebuildMaxNodesSlider();
+                    BuildRestAndEntities();
+                    RefreshPreview();
+                },
+                "How big the world map is. Larger = more room for nodes. Vanilla: 4096"));
 
-                s_maxNodesContainer = new Column(2.pt()).AlignItemsStretch();
-                s_mainContainer.Add(s_maxNodesContainer);
-                RebuildMaxNodesSlider();
+            s_maxNodesContainer = new Column(2.pt()).AlignItemsStretch();
+            s_mainContainer.Add(s_maxNodesContainer);
+            RebuildMaxNodesSlider();
 
-                // --- Preview ---
-                s_mainContainer.Add(BuildPreviewSection());
+            // --- Preview ---
+            s_mainContainer.Add(BuildPreviewSection());
 
-                // --- Entities and hostiles ---
-                s_entityAndRestContainer = new Column(2.pt()).AlignItemsStretch();
-                s_mainContainer.Add(s_entityAndRestContainer);
-                BuildRestAndEntities();
-            }
+            // --- Entities and hostiles ---
+            s_entityAndRestContainer = new Column(2.pt()).AlignItemsStretch();
+            s_mainContainer.Add(s_entityAndRestContainer);
+            BuildRestAndEntities();
+        }
 
         private static void RebuildMaxNodesSlider()
         {
@@ -443,7 +443,7 @@ namespace WorldGenPP
             WorldGenSettings.MaxNodes = Math.Clamp(WorldGenSettings.MaxNodes, minNodes, maxNodes);
             s_maxNodesContainer.Add(MakeSlider(
                 "Max Nodes", minNodes, maxNodes, WorldGenSettings.MaxNodes,
-                pct => Mathf.RoundToInt((float)minNodes + pct.ToFloat() * ((float)maxNodes - (float)minNodes)).ToString().AsLoc(),
+                pct => Mathf.RoundToInt(minNodes + pct.ToFloat() * (maxNodes - minNodes)).ToString().AsLoc(),
                 val =>
                 {
                     var newV = Mathf.RoundToInt(val);
@@ -497,7 +497,7 @@ namespace WorldGenPP
 
             s_entityContainer.Add(MakeSlider("Mines & Rigs", minPOI, maxPOI,
                 Math.Clamp(WorldGenSettings.MaxPOI, minPOI, maxPOI),
-                pct => Mathf.RoundToInt((float)minPOI + pct.ToFloat() * ((float)maxPOI - (float)minPOI)).ToString().AsLoc(),
+                pct => Mathf.RoundToInt(minPOI + pct.ToFloat() * (maxPOI - minPOI)).ToString().AsLoc(),
                 val =>
                 {
                     var newV = Mathf.RoundToInt(val);
@@ -514,7 +514,7 @@ namespace WorldGenPP
 
             s_entityContainer.Add(MakeSlider("Cargo Ship Wrecks", minWrecks, maxWrecks,
                 Math.Clamp(WorldGenSettings.CargoShipWrecks, minWrecks, maxWrecks),
-                pct => Mathf.RoundToInt((float)minWrecks + pct.ToFloat() * ((float)maxWrecks - (float)minWrecks)).ToString().AsLoc(),
+                pct => Mathf.RoundToInt(minWrecks + pct.ToFloat() * (maxWrecks - minWrecks)).ToString().AsLoc(),
                 val =>
                 {
                     WorldGenSettings.CargoShipWrecks = Mathf.RoundToInt(val);
@@ -524,7 +524,7 @@ namespace WorldGenPP
 
             s_entityContainer.Add(MakeSlider("Treasure Nodes", minTreasure, maxTreasure,
                 Math.Clamp(WorldGenSettings.TreasureNodes, minTreasure, maxTreasure),
-                pct => Mathf.RoundToInt((float)minTreasure + pct.ToFloat() * ((float)maxTreasure - (float)minTreasure)).ToString().AsLoc(),
+                pct => Mathf.RoundToInt(minTreasure + pct.ToFloat() * (maxTreasure - minTreasure)).ToString().AsLoc(),
                 val =>
                 {
                     WorldGenSettings.TreasureNodes = Mathf.RoundToInt(val);
@@ -534,7 +534,7 @@ namespace WorldGenPP
 
             s_entityContainer.Add(MakeSlider("Max Villages", minVillages, maxVillages,
                 Math.Clamp(WorldGenSettings.MaxVillages, minVillages, maxVillages),
-                pct => Mathf.RoundToInt((float)minVillages + pct.ToFloat() * ((float)maxVillages - (float)minVillages)).ToString().AsLoc(),
+                pct => Mathf.RoundToInt(minVillages + pct.ToFloat() * (maxVillages - minVillages)).ToString().AsLoc(),
                 val =>
                 {
                     WorldGenSettings.MaxVillages = Mathf.RoundToInt(val);
@@ -550,7 +550,7 @@ namespace WorldGenPP
             s_entityContainer.Add(new Title(Loc("Hostiles")));
             s_entityContainer.Add(MakeSlider("Max Pirates", minPirates, maxPirates,
                 Math.Clamp(WorldGenSettings.MaxPirates, minPirates, maxPirates),
-                pct => Mathf.RoundToInt((float)minPirates + pct.ToFloat() * ((float)maxPirates - (float)minPirates)).ToString().AsLoc(),
+                pct => Mathf.RoundToInt(minPirates + pct.ToFloat() * (maxPirates - minPirates)).ToString().AsLoc(),
                 val =>
                 {
                     WorldGenSettings.MaxPirates = Mathf.RoundToInt(val);
@@ -681,13 +681,13 @@ namespace WorldGenPP
                 if (newRounded == lastRounded)
                 {
                     // Float noise, not a real integer change — silently correct to prevent loop
-                    if (Mathf.Abs(newVal - (float)newRounded) > 0.001f)
-                        slider.Value((float)newRounded);
+                    if (Mathf.Abs(newVal - newRounded) > 0.001f)
+                        slider.Value(newRounded);
                     return;
                 }
                 lastRounded = newRounded;
-                slider.Value((float)newRounded);
-                onChange((float)newRounded);
+                slider.Value(newRounded);
+                onChange(newRounded);
             });
 
             if (tooltip != null)

@@ -34,9 +34,10 @@ namespace WorldGenPP.WorldGen {
                     return;
                 }
                 Vector2i start = home.Position;
-                // Matches Positions[0] of the vanilla template, so an unmodified map restores
+                Vector2i vanillaHome = VanillaWorldMapTemplate.Positions[VanillaWorldMapTemplate.HomeIndex];
+                // Matches the home of the vanilla template, so an unmodified map restores
                 // vanilla fuel instead of scaling by 195/195.
-                if (start.X == 1860 && start.Y == 2717) {
+                if (start.X == vanillaHome.X && start.Y == vanillaHome.Y) {
                     // Vanilla home position: keep vanilla fuel values.
                     ShipFuelScalingPatch.Restore(protosDb);
                     return;

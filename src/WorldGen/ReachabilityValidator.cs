@@ -11,7 +11,7 @@ namespace WorldGenPP.WorldGen {
         public static double EffectiveDistancePerFuel(float scale) {
             // Linear in scale; a scale of 0 or below gives 0 or a negative value, which
             // RoundtripFuelCost guards against.
-            return 26.0 * scale;
+            return VanillaFuelBaseline.VanillaEngineT1DistancePerFuel * scale;
         }
 
         /// <summary>Straight-line km between two map locations (rounded up).</summary>

@@ -30,7 +30,7 @@ public static class WorldGenGenerator {
         return Math.Sqrt(dx * dx + dy * dy);
     }
 
-    const int VanillaCount = 70;
+    const int VanillaCount = VanillaWorldMapTemplate.NodeCount;
 
     // Node count requested by the settings, never below the vanilla count.
     public static int EffectiveNodeCount() {
@@ -42,9 +42,8 @@ public static class WorldGenGenerator {
     }
 
     public static Layout ComputeLayout(IRng rng) {
-        int vc = VanillaCount;
         int total = EffectiveNodeCount();
-        int added = total - vc;
+        int added = total - VanillaCount;
         float scale = VanillaFuelBaseline.ComputeScale();
 
         // --- vanilla positions, scaled and rotated around home ---
@@ -59,7 +58,7 @@ public static class WorldGenGenerator {
         double ca = Math.Cos(angle), sa = Math.Sin(angle);
         // Index 0 is home and is left out of the loop, so home stays at its vanilla position and
         // everything scales and rotates around it.
-        for (int i = 1; i < vc; i++) {
+        for (int i = 1; i < VanillaCount; i++) {
             Vector2i v = VanillaWorldMapTemplate.Positions[i];
             double sx = (v.X - vhome.X) * scale;
             double sy = (v.Y - vhome.Y) * scale;
@@ -90,9 +89,9 @@ public static class WorldGenGenerator {
         // --- jitter: move each vanilla node in a random direction by at
         // most 30% of its nearest-neighbour distance and 30% of the
         // shortest edge ---
-        for (int i = 1; i < vc; i++) {
+        for (int i = 1; i < VanillaCount; i++) {
             double minD = double.MaxValue;
-            for (int j = 0; j < vc; j++) {
+            for (int j = 0; j < VanillaCount; j++) {
                 if (j == i) continue;
                 double dx = rx[i] - rx[j];
                 double dy = ry[i] - ry[j];
@@ -112,7 +111,7 @@ public static class WorldGenGenerator {
         // --- bounding box of the vanilla nodes ---
         double minX = double.MaxValue, maxX = double.MinValue;
         double minY = double.MaxValue, maxY = double.MinValue;
-        for (int i = 0; i < vc; i++) {
+        for (int i = 0; i < VanillaCount; i++) {
             if (rx[i] < minX) minX = rx[i];
             if (rx[i] > maxX) maxX = rx[i];
             if (ry[i] < minY) minY = ry[i];
@@ -126,7 +125,7 @@ public static class WorldGenGenerator {
         // --- added-node rejection sampling: 18 candidates each, keep the
         // one with the largest MIN distance to everything existing ---
         for (int i = 0; i < added; i++) {
-            int idx = vc + i;
+            int idx = VanillaCount + i;
             // Falls back to the box centre only if no candidate beats -1, which cannot happen when
             // idx > 0. The fallback is there to make the defaults defined.
             double bx = minX + bw * 0.5;
@@ -207,9 +206,9 @@ public static class WorldGenGenerator {
         }
         // Each added node joins its k nearest nodes (connection-density
         // stat, at least 1).
-        int _conn = WorldGenSettings.GetConnectionDensity();
+        int density = WorldGenSettings.GetConnectionDensity();
         for (int i = 0; i < added; i++) {
-            int idx = vc + i;
+            int idx = VanillaCount + i;
             List<KeyValuePair<int, double>> near = new List<KeyValuePair<int, double>>();
             // Candidates are limited to nodes that already exist (j < idx), so each added node
             // only links backwards and joins the existing graph.
@@ -219,15 +218,15 @@ public static class WorldGenGenerator {
             near.Sort((p, q) => p.Value.CompareTo(q.Value));
             // Each added node gets at least one link even when the density setting is 0 or
             // negative, so it never ends up isolated.
-            int kc = Math.Max(1, _conn);
+            int kc = Math.Max(1, density);
             for (int c = 0; c < kc && c < near.Count; c++) {
                 addEdge(idx, near[c].Key);
             }
         }
         // Short cross edges: each node links up to (density - 1) new nearest
         // nodes within (1.5 + 0.5 * density) times the shortest edge.
-        double crossMax = (1.5 + 0.5 * _conn) * adjMin;
-        int cross = Math.Max(0, _conn - 1);
+        double crossMax = (1.5 + 0.5 * density) * adjMin;
+        int cross = Math.Max(0, density - 1);
         for (int i = 0; i < total; i++) {
             List<KeyValuePair<int, double>> near = new List<KeyValuePair<int, double>>();
             for (int j = 0; j < total; j++) {
@@ -291,7 +290,8 @@ public static class WorldGenGenerator {
         // Linear map from the vanilla km scale onto this layout's span: 195 becomes MinKmFinal and
         // 1863 becomes MaxKmFinal. Inputs outside 195..1863 extrapolate past the span. For
         // example, with a span of 300..2800, vanilla 1029 gives t = 0.5 and maps to 1550.
-        double t = (vanillaKm - 195.0) / (1863.0 - 195.0);
+        double t = (vanillaKm - VanillaWorldMapTemplate.VanillaKmMin)
+            / (double)(VanillaWorldMapTemplate.VanillaKmMax - VanillaWorldMapTemplate.VanillaKmMin);
         int r = (int)Math.Round(L.MinKmFinal + t * (L.MaxKmFinal - L.MinKmFinal));
         // Extrapolating below 195 can give a negative value, so the result is clamped at zero.
         return r < 0 ? 0 : r;
@@ -309,7 +309,7 @@ public static class WorldGenGenerator {
         if (s >= e) e = s + 1; // guarantee non-empty range
     }
 
-    static Proto.ID W(EntityProto.ID id) {
+    static Proto.ID ToProtoId(EntityProto.ID id) {
         return new Proto.ID(id.Value);
     }
 
@@ -368,7 +368,7 @@ public static class WorldGenGenerator {
         // failed placement does not abort the rest of the map. Callers must accept null locations.
         WorldMapLocation GenEntityNextTo(EntityProto.ID id, WorldMapLocation near) {
             try {
-                return (WorldMapLocation)mGenEntityNextTo.Invoke(gen, new object[] { W(id), near });
+                return (WorldMapLocation)mGenEntityNextTo.Invoke(gen, new object[] { ToProtoId(id), near });
             } catch (Exception ex) {
                 Debug.Log("[WG++] genEntityNextTo(" + id.Value + ") EXCEPTION: " + (ex.InnerException?.Message ?? ex.Message));
                 return null;
@@ -378,7 +378,7 @@ public static class WorldGenGenerator {
         WorldMapLocation GenEntity(EntityProto.ID id, int vS, int vE) {
             Band(L, vS, vE, out int s, out int e);
             try {
-                return (WorldMapLocation)mGenEntity.Invoke(gen, new object[] { W(id), s, e });
+                return (WorldMapLocation)mGenEntity.Invoke(gen, new object[] { ToProtoId(id), s, e });
             } catch (Exception ex) {
                 Debug.Log("[WG++] genEntity(" + id.Value + ") EXCEPTION: " + (ex.InnerException?.Message ?? ex.Message));
                 return null;
@@ -473,28 +473,26 @@ public static class WorldGenGenerator {
 
     static void PlaceSettlements(Func<EntityProto.ID, int, int, WorldMapLocation> entity,
             Action<WorldMapLocation, Proto.ID> safeTech) {
-        {
-            (EntityProto.ID, int, int, bool)[] villages = {
-                (Ids.World.Settlement2, 377, 444, false),
-                (Ids.World.SettlementForFuel, 615, 765, false),
-                (Ids.World.SettlementForShips, 444, 765, true),
-                (Ids.World.Settlement3, 765, 973, false),
-                (Ids.World.Settlement4, 973, 1245, false),
-                (Ids.World.Settlement5, 1245, 1460, false),
-                (Ids.World.SettlementForUranium, 1245, 1460, false),
-            };
-            // The count is MaxVillages minus one, because one settlement is already placed next to
-            // home. It is at least 1 even when the setting is 0. Beyond seven, the list wraps and
-            // repeats types.
-            int vs = Math.Max(1, WorldGenSettings.MaxVillages - 1);
-            for (int idx = 0; idx < vs; idx++) {
-                var t = villages[idx % villages.Length];
-                var near = entity(t.Item1, t.Item2, t.Item3);
-                // Only the ship settlement gets the cargo ship tech, and SafeTech skips it if that
-                // location already unlocks something.
-                if (t.Item4) {
-                    safeTech(near, Ids.Technology.CargoShip);
-                }
+        (EntityProto.ID, int, int, bool)[] villages = {
+            (Ids.World.Settlement2, 377, 444, false),
+            (Ids.World.SettlementForFuel, 615, 765, false),
+            (Ids.World.SettlementForShips, 444, 765, true),
+            (Ids.World.Settlement3, 765, 973, false),
+            (Ids.World.Settlement4, 973, 1245, false),
+            (Ids.World.Settlement5, 1245, 1460, false),
+            (Ids.World.SettlementForUranium, 1245, 1460, false),
+        };
+        // The count is MaxVillages minus one, because one settlement is already placed next to
+        // home. It is at least 1 even when the setting is 0. Beyond seven, the list wraps and
+        // repeats types.
+        int vs = Math.Max(1, WorldGenSettings.MaxVillages - 1);
+        for (int idx = 0; idx < vs; idx++) {
+            var t = villages[idx % villages.Length];
+            var location = entity(t.Item1, t.Item2, t.Item3);
+            // Only the ship settlement gets the cargo ship tech, and SafeTech skips it if that
+            // location already unlocks something.
+            if (t.Item4) {
+                safeTech(location, Ids.Technology.CargoShip);
             }
         }
     }
@@ -668,7 +666,7 @@ public static class WorldGenGenerator {
         int free = 0;
         // Only nodes from the first pirate band onward count, matching where Enemies starts
         // placing fleets.
-        int minKm = Remap(L, 408);
+        int minKm = Remap(L, VanillaWorldMapTemplate.EnemyInnerStartKm);
         for (int n = 0; n < locs.Length; n++) {
             if (L.Km[n] >= minKm) {
                 WorldMapLocation loc = locs[n];

@@ -52,7 +52,7 @@ namespace WorldGenPP
 				}
 
 				// Read GameName via reflection off m_settings.
-				global::System.Object settings = __instance.GetType()
+				object settings = __instance.GetType()
 					.GetField("m_settings", BindingFlags.NonPublic | BindingFlags.Instance)
 					?.GetValue(__instance);
 				if (settings == null) {
