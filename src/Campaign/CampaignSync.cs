@@ -47,9 +47,9 @@ namespace WorldGenPP.Campaign
         /// Reads the agreed resource display order from the manifest.
         /// Returns empty list if not yet set.
         /// </summary>
-        public static System.Collections.Generic.List<string> GetRowOrder(CampaignManifest m)
+        public static List<string> GetRowOrder(CampaignManifest m)
         {
-            var result = new System.Collections.Generic.List<string>();
+            var result = new List<string>();
             if (m == null) return result;
             if (!m.Shared.TryGetValue(KEY_ROW_ORDER, out string raw) || string.IsNullOrEmpty(raw))
                 return result;
@@ -62,7 +62,7 @@ namespace WorldGenPP.Campaign
 
         /// <summary>Writes the agreed resource order to the manifest.</summary>
         public static void SetRowOrder(CampaignManifest m,
-                                       System.Collections.Generic.IEnumerable<string> ids)
+                                       IEnumerable<string> ids)
         {
             if (m == null) return;
             // Unlike the other writers, this saves the manifest at once and marks itself as the
@@ -222,8 +222,7 @@ namespace WorldGenPP.Campaign
         {
             try
             {
-                var d = calendar.CurrentDate;
-                var dt = (object)d;
+                object dt = calendar.CurrentDate;
                 var type = dt.GetType();
 
                 var prop = type.GetProperty("TotalTicks",
@@ -261,8 +260,7 @@ namespace WorldGenPP.Campaign
         {
             try
             {
-                var d = calendar.RealTime;
-                var dt = (object)d;
+                object dt = calendar.RealTime;
                 var type = dt.GetType();
                 var prop = type.GetProperty("Ticks",
                     BindingFlags.Public | BindingFlags.Instance);

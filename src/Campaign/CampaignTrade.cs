@@ -554,26 +554,25 @@ namespace WorldGenPP.Campaign
             try { TradeGhostDepotManager.Current?.Tick(); }
             catch (Exception ex) { UnityEngine.Debug.Log("[WG++] TradeGhostDepot.Tick EXCEPTION: " + ex.Message); }
             if (!mgr.IsInCampaign || !mgr.HasOtherHome) return false;
-            var mMe = mgr.ActiveCampaign;
-            EnsureTimerInitialized(mMe);
-            // Counts down by a fixed 5 seconds, the same step as TICK_SECONDS, so this method must
-            // be called once per 5-second tick. Example: 120 stored, so the call after 23 ticks
-            // reads 5, computes 0 and fires.
-            long remaining = GetRemainingSeconds(mMe) - 5L;
+            var manifest = mgr.ActiveCampaign;
+            EnsureTimerInitialized(manifest);
+            // Counts down by TICK_SECONDS, so this method must be called once per 5-second tick.
+            // Example: 120 stored, so the call after 23 ticks reads 5, computes 0 and fires.
+            long remaining = GetRemainingSeconds(manifest) - TICK_SECONDS;
             if (remaining > 0)
             {
-                SetRemainingSeconds(mMe, remaining);
+                SetRemainingSeconds(manifest, remaining);
                 // Persist every tick so timer state can be recovered on next load.
-                mMe.Save();
+                manifest.Save();
                 return false;
             }
             // When the timer expires while the ship is busy, departure is retried 30 seconds later
             // instead of after a full cycle, and the shipyard is left untouched.
             if (TradeGhostDepotManager.Current != null && TradeGhostDepotManager.Current.IsShipBusy())
             {
-                SetRemainingSeconds(mMe, 30);
-                mMe.LastWriterReason = "trade_deferred_ship_busy";
-                mMe.Save();
+                SetRemainingSeconds(manifest, 30);
+                manifest.LastWriterReason = "trade_deferred_ship_busy";
+                manifest.Save();
                 return false;
             }
             object shipyard = FindTradeShipyard(mgr.Entities);
@@ -586,9 +585,9 @@ namespace WorldGenPP.Campaign
                 // below and returns true.
                 if (contents.Count == 0)
                 {
-                    SetRemainingSeconds(mMe, (long)CYCLE.TotalSeconds);
-                    mMe.LastWriterReason = "trade_skipped_empty";
-                    mMe.Save();
+                    SetRemainingSeconds(manifest, (long)CYCLE.TotalSeconds);
+                    manifest.LastWriterReason = "trade_skipped_empty";
+                    manifest.Save();
                     return false;
                 }
             }
@@ -599,7 +598,7 @@ namespace WorldGenPP.Campaign
                 // timer still resets below, so that cycle is lost and the cargo stays in the
                 // shipyard.
                 TradeBufferManager.OnTimerFired(shipyardEnt);
-                var manifestRef = mMe;
+                var manifestRef = manifest;
                 var entitiesRef = mgr.Entities;
                 var otherHomeRef = other;
                 var gameNameRef = mgr.GameName;
@@ -669,9 +668,9 @@ namespace WorldGenPP.Campaign
             }
             // Every path that reaches here resets to a full cycle and reports a fire. This
             // includes a missing shipyard or no other home name, where no ship was spawned.
-            SetRemainingSeconds(mMe, (long)CYCLE.TotalSeconds);
-            mMe.LastWriterReason = "trade_fired";
-            mMe.Save();
+            SetRemainingSeconds(manifest, (long)CYCLE.TotalSeconds);
+            manifest.LastWriterReason = "trade_fired";
+            manifest.Save();
             return true;
         }
     }

@@ -637,9 +637,9 @@ namespace WorldGenPP.Campaign
                             Mafi.Core.Buildings.Shipyard.Shipyard ent = s_entityProp.GetValue(inspector) as Mafi.Core.Buildings.Shipyard.Shipyard;
                             // Trade status is read again on each tick because the inspector may
                             // now show a different shipyard than the one it was built for.
-                            bool isT = ent != null && ent.Prototype != null
+                            bool isTrade = ent != null && ent.Prototype != null
                                 && ent.Prototype.Id == HomeShipyardTradeData.HomeShipyardTradeId;
-                            HideShipPanelsByLabelText(inspector, isT);
+                            HideShipPanelsByLabelText(inspector, isTrade);
                         }
                         catch (Exception ex) { UnityEngine.Debug.Log("[WG++] hide refresh EXCEPTION: " + ex.Message); }
                     }).Every(1000L);
@@ -687,7 +687,7 @@ namespace WorldGenPP.Campaign
                     // The ship's horizontal position is derived from the countdown. For example,
                     // with a 120 s cycle and 30 s remaining, t = 1 - 30/120 = 0.75, so left =
                     // 570px. A cycle of zero or less is forced to 1 to avoid dividing by zero.
-                    double t = 1.0 - ((double)Math.Max(0L, remaining) / (double)cycleSecs);
+                    double t = 1.0 - ((double)Math.Max(0L, remaining) / cycleSecs);
                     if (t < 0) t = 0;
                     if (t > 1) t = 1;
                     // 760 is the 840px background strip minus the 80px ship width, so at t = 1 the

@@ -55,18 +55,18 @@ namespace WorldGenPP.Campaign
         {
             try
             {
-                var sType = typeof(LayoutEntityBlueprintGenerator);
+                var generatorType = typeof(LayoutEntityBlueprintGenerator);
                 // Replicate the ctor body, creating the factories with the given assetsDb.
-                AccessTools.Field(sType, "m_protosDb").SetValue(__instance, protosDb);
-                AccessTools.Field(sType, "m_layoutEntityModelFactory").SetValue(__instance,
+                AccessTools.Field(generatorType, "m_protosDb").SetValue(__instance, protosDb);
+                AccessTools.Field(generatorType, "m_layoutEntityModelFactory").SetValue(__instance,
                     new LayoutEntityModelFactory(assetsDb));
-                AccessTools.Field(sType, "m_portModelFactory").SetValue(__instance,
+                AccessTools.Field(generatorType, "m_portModelFactory").SetValue(__instance,
                     new IoPortModelFactory(assetsDb));
-                AccessTools.Field(sType, "m_transportModelFactory").SetValue(__instance,
+                AccessTools.Field(generatorType, "m_transportModelFactory").SetValue(__instance,
                     new TransportModelFactory(assetsDb));
 
                 // Replicate the m_shapeToTransport loop.
-                var stField = AccessTools.Field(sType, "m_shapeToTransport");
+                var stField = AccessTools.Field(generatorType, "m_shapeToTransport");
                 var stType = stField.FieldType;
                 object dict = Activator.CreateInstance(stType);
                 var addMethod = stType.GetMethod("Add", new[] { typeof(IoPortShapeProto), typeof(TransportProto) });
@@ -81,15 +81,15 @@ namespace WorldGenPP.Campaign
                     return true;
                 }
 
-                var hashsFound = new HashSet<IoPortShapeProto>();
+                var shapesFound = new HashSet<IoPortShapeProto>();
                 foreach (var transport in protosDb.All<TransportProto>())
                 {
                     if (transport.Upgrade.NextTier.IsNone)
                     {
                         var shape = transport.PortsShape;
-                        if (shape != null && !hashsFound.Contains(shape))
+                        if (shape != null && !shapesFound.Contains(shape))
                         {
-                            hashsFound.Add(shape);
+                            shapesFound.Add(shape);
                             addMethod.Invoke(dict, new object[] { shape, transport });
                         }
                     }

@@ -28,7 +28,7 @@ namespace WorldGenPP.Campaign
             new Dictionary<IProductBuffer, BufferKey>();
         private static readonly HashSet<IProductBuffer> s_promoted = new HashSet<IProductBuffer>();
         // reflection cache
-        private static System.Reflection.FieldInfo s_vbrField;
+        private static System.Reflection.FieldInfo s_registryField;
         private static System.Reflection.FieldInfo s_cargoDictField;
         private static System.Reflection.MethodInfo s_getOrCreateCargoBufferForMethod;
         // Shared stateless provider instance.
@@ -75,7 +75,7 @@ namespace WorldGenPP.Campaign
                     s_targets[entityId] = perProduct;
                 }
                 int prev = perProduct.TryGetValue(productId, out var p) ? p : 0;
-                int current = buffer.Quantity.Value; // e.g. 0
+                int current = buffer.Quantity.Value;
                 // The new target is max(prev, current) + addCapacity: prev (previously stored
                 // target) can be stale if items were consumed after the previous delivery,
                 // so we take at least the current quantity as the baseline.
@@ -180,11 +180,11 @@ namespace WorldGenPP.Campaign
         {
             try
             {
-                if (s_vbrField == null)
-                    s_vbrField = typeof(Shipyard).GetField(
+                if (s_registryField == null)
+                    s_registryField = typeof(Shipyard).GetField(
                         "m_vehicleBuffersRegistry",
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                return s_vbrField?.GetValue(shipyard) as IVehicleBuffersRegistry;
+                return s_registryField?.GetValue(shipyard) as IVehicleBuffersRegistry;
             }
             catch (Exception ex)
             {

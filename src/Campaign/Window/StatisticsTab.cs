@@ -191,12 +191,12 @@ namespace WorldGenPP.Campaign.Window
                 }
             }, false);
 
-            string btnNote = "Live: " + cm.GameName
-                             + (cm.HasOtherHome
-                                  ? "  ·  " + cm.OtherHomeName + " values from last save"
-                                  : "  ·  Home 2 not registered yet")
-                             + "  ·  Drag the ≡ handle to reorder. Order is shared across both homes.";
-            body.Add(new Label(LocOf(btnNote)).Color(COLOR_MUTED));
+            string note = "Live: " + cm.GameName
+                          + (cm.HasOtherHome
+                               ? "  ·  " + cm.OtherHomeName + " values from last save"
+                               : "  ·  Home 2 not registered yet")
+                          + "  ·  Drag the ≡ handle to reorder. Order is shared across both homes.";
+            body.Add(new Label(LocOf(note)).Color(COLOR_MUTED));
         }
 
         private static Row BuildRow(ProductStats ps, string name, long a, long b)
@@ -463,14 +463,14 @@ namespace WorldGenPP.Campaign.Window
                 // Picks whichever row's vertical midpoint is nearest, so the row swaps as soon as
                 // the pointer gets closer to a neighbour's centre. Both the pointer position and
                 // worldBound are in panel space, so scrolling does not skew the match.
-                int target_idx = FindIndexAtPointerY(evt.position.y);
-                if (target_idx >= 0 && target_idx != s_dragSource)
+                int targetIdx = FindIndexAtPointerY(evt.position.y);
+                if (targetIdx >= 0 && targetIdx != s_dragSource)
                 {
-                    MoveEntry(s_dragSource, target_idx);
+                    MoveEntry(s_dragSource, targetIdx);
                     // Following the row keeps the next swap relative to its new position. Moving
                     // from 2 to 5 leaves the dragged row at index 5, so the next move starts from
                     // there and not from the row that shifted into slot 2.
-                    s_dragSource = target_idx;
+                    s_dragSource = targetIdx;
                 }
             }
 
