@@ -6,6 +6,7 @@ using Mafi;
 using Mafi.Base;
 using UnityEngine;
 using WorldGenPP.Campaign;
+using WorldGenPP.WorldGen;
 
 namespace WorldGenPP;
 
@@ -14,8 +15,8 @@ namespace WorldGenPP;
 /// </summary>
 public static class WorldGenSettings
 {
-    private const int VanillaWorldSize = 4096;
-    private const int VanillaNodes = 70;
+    private const int VanillaWorldSize = (int)VanillaFuelBaseline.BaselineWorldSize;
+    private const int VanillaNodes = VanillaWorldMapTemplate.NodeCount;
 
     public static bool Enabled = false;
     public static int WorldSize = VanillaWorldSize;
